@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Logger;
+namespace SelbeRia
+{
+    /// <summary>
+    /// Process-wide server selection state, shared through static fields with no locking.
+    /// </summary>
+    public static class DataCollectionServers
+    {
+        public static string CurrentServer = "";
+        public static List<string> AvailableServers = new List<string>();
+        public static DateTime? LastServerChangedTime;
+        public static int ServerCheckIntervalMinutes = 60;
+        public static void ChangeCurrentServer()
+        {
+          ErrorLogger.Log("Getting next server...", true);
+          try
+          {
+            string setting = SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.AllServers");
+            if (!string.IsNullOrEmpty(setting))
+            {
+              ErrorLogger.Log("All Servers: " + setting, true);
+              DataCollectionServers.AvailableServers.Clear();
+              // The primary server goes at index 0, so wrapping around always lands on it first.
+              DataCollectionServers.AvailableServers.Add(SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer"));
+              DataCollectionServers.AvailableServers.AddRange(setting.Split(',').ToList<string>());
+              // An empty current server is treated as the primary, so the first call moves past
+              // it.
+              DataCollectionServers.CurrentServer = string.IsNullOrEmpty(DataCollectionServers.CurrentServer) ? SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer") : DataCollectionServers.CurrentServer;
+              ErrorLogger.Log("Current Servers List: " + string.Join(",", DataCollectionServers.AvailableServers) + " are available serversList", false);
+              int index = DataCollectionServers.AvailableServers.FindIndex(server => server == DataCollectionServers.CurrentServer);
+              // An index of -1 (current not in the list) or the last index both restart the scan
+              // at 0. With [P, A, B], current A gives B, and current B wraps to P.
+              if (index == -1 || index == DataCollectionServers.AvailableServers.Count - 1)
+                index = 0;
+              ErrorLogger.Log("Selecting the server at index:" + DataCollectionServers.AvailableServers.ElementAt<string>(index) + " from serversList", false);
+              for (int i = index; i < DataCollectionServers.AvailableServers.Count; ++i)
+              {
+                // The scan passes over the current entry and any empty entries from doubled or
+                // trailing commas. If no other entry qualifies, the current server and its
+                // timestamp stay as they were.
+                if (!DataCollectionServers.CurrentServer.Equals(DataCollectionServers.AvailableServers[i]) && !string.IsNullOrEmpty(DataCollectionServers.AvailableServers[i]))
+                {
+                  DataCollectionServers.CurrentServer = DataCollectionServers.AvailableServers[i];
+                  DataCollectionServers.CurrentServer = DataCollectionServers.DecodeRawServerInfo(DataCollectionServers.CurrentServer);
+                  DataCollectionServers.LastServerChangedTime = new DateTime?(DateTime.Now);
+                  break;
+                }
+              }
+              ErrorLogger.Log("Current Server: " + DataCollectionServers.CurrentServer, false);
+            }
+            else
+              ErrorLogger.Log("No server found in config to change servers.", false);
+          }
+          catch (Exception ex)
+          {
+            ErrorLogger.Log("Inside catch block.", false);
+            ErrorLogger.Log("Error getting server:" + ex.Message, false);
+            ErrorLogger.Log("Stack Trace:" + ex.StackTrace, false);
+          }
+        }
+        /// <summary>
+        /// Completes a bare host entry using pieces of the AllServers setting. On any failure it
+        /// falls back to the primary server.
+        /// </summary>
+        private static string DecodeRawServerInfo(string rawServer)
+        {
+          string server = rawServer.Trim();
+          try
+          {
+            // Only pieces 0, 3 and 4 of the AllServers setting split on '/' are used. If the
+            // setting has too few pieces, the catch below returns the primary server.
+            string[] strArray = SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.AllServers").Split('/');
+            if (!server.StartsWith("http"))
+              server = strArray[0] + "//" + server;
+            // Any colon in the entry counts as already having port details.
+            if (!server.Contains(":"))
+              server = server + ":" + strArray[3] + ":" + strArray[4];
+          }
+          catch (Exception ex)
+          {
+            server = SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer");
+            ErrorLogger.Log("Exception in DecodeRawServerInfo.", false);
+            ErrorLogger.Log("Error getting server:" + ex.Message, false);
+            ErrorLogger.Log("Stack Trace:" + ex.StackTrace, false);
+          }
+          return server;
+        }
+    }
+}

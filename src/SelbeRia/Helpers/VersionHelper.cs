@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SelbeRia.Helpers
+{
+    public static class VersionHelper
+    {
+        /// <summary>
+        /// True when vOriginal is equal to or newer than vExpected. For example, "1.2.3" against
+        /// "1.2" gives true.
+        /// </summary>
+        public static bool IsOK(string vOriginal, string vExpected)
+        {
+            string va = vOriginal;
+            string vb = vExpected;
+            return CompareVersions(va, vb) >= 0;
+        }
+
+        /// <summary>
+        /// Returns 1, -1 or 0 by comparing dot-separated integer parts left to right. Only as many
+        /// parts as va has are compared, and vb is padded with "0". So "1.2" against "1.2.5" gives
+        /// 0. When vb has more parts than va, its extra parts are ignored.
+        /// </summary>
+        public static int CompareVersions(string va, string vb)
+        {
+            int result = 0;
+            try
+            {
+                // RemoveEmptyEntries makes "1..2" read as "1.2".
+                List<string> list = va.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                List<string> list2 = vb.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                while (list2.Count < list.Count)
+                {
+                    list2.Add("0");
+                }
+                for (int i = 0; i < list.Count; i++)
+                {
+                    // The first part that is not an integer stops the comparison and leaves the
+                    // result at whatever it was, so "1.x" against "1.5" gives 0.
+                    if (!int.TryParse(list[i], out int num) || !int.TryParse(list2[i], out int num2))
+                    {
+                        break;
+                    }
+                    if (num > num2)
+                    {
+                        result = 1;
+                        break;
+                    }
+                    if (num < num2)
+                    {
+                        result = -1;
+                        break;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return result;
+        }
+    }
+}
