@@ -40,9 +40,10 @@ namespace SelbeRia
             // window than the seven days kept at a day change.
             CleanDirectory(sDir);
             mThread = new System.Threading.Thread(new System.Threading.ThreadStart(BackgroundLoop));
-            // A background thread does not keep the process alive, so entries still buffered at
-            // exit are lost.
+            // A background thread does not keep the process alive, so what is still buffered is
+            // written when the process exits.
             mThread.IsBackground = true;
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => InternalWrite();
             mThread.Name = "LogWriter_" + sourceName;
             mThread.Start();
         }
@@ -165,11 +166,10 @@ namespace SelbeRia
             string entry = "[" + DateTime.Now.ToString("dd-MM-yyyyTHH:mm:ss.fff") + "][";
             if (mSourceName != null)
             {
-                // No newline is added, so callers must include their own line breaks or entries
-                // will run together.
                 entry += mSourceName + "]~";
             }
-            entry += message;
+            // Each entry ends with its own line break.
+            entry += message + Environment.NewLine;
             lock (lockObj)
             {
                 mSB.Append(entry);

@@ -362,7 +362,9 @@ namespace SelbeRia.Collections
                     {
                         try
                         {
-                            string[] dateTimeValues = timeline.Split('-');
+                            // The two times are joined by the dash after the first one's "Z"; the
+                            // times hold dashes of their own.
+                            string[] dateTimeValues = System.Text.RegularExpressions.Regex.Split(timeline, "(?<=Z)-");
                             if (dateTimeValues.Length == 2)
                             {
                                 DateTime startTime = DateTime.ParseExact(dateTimeValues[0], "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);

@@ -176,6 +176,7 @@ namespace SelbeRia.Collections
                                         catch { }
                                     }
 
+                                    Directory.CreateDirectory(Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips"));
                                     string zipFile = DownloadThorPackage(baseUrl, Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips"), thorLogPath, thorVersion);
                                     if (TextHelper.IsBlank(zipFile))
                                     {
@@ -362,7 +363,7 @@ namespace SelbeRia.Collections
                     DateTime dt = DateTime.Parse(lastTime);
                     if (intervalString.Equals("Daily"))
                     {
-                        ret = DateTime.Now > dt.AddDays(30);
+                        ret = DateTime.Now > dt.AddDays(1);
                     }
                     else if (intervalString.Equals("Weekly"))
                     {
@@ -370,7 +371,7 @@ namespace SelbeRia.Collections
                     }
                     else if (intervalString.Equals("Hourly"))
                     {
-                        ret = DateTime.Now > dt.AddDays(1);
+                        ret = DateTime.Now > dt.AddHours(1);
                     }
                     else
                     {
