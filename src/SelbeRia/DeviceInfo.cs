@@ -61,10 +61,8 @@ namespace SelbeRia
                         arrPorts.Add(port);
                     }
                 }
+                // Add keeps this same array in obj2, so it is not cleared afterwards.
                 obj2.Add("ports", arrPorts);
-                // Clearing is safe only because Add above stored the array in obj2 by reference;
-                // the serialized output still lists the ports.
-                arrPorts.Clear();
                 arrPorts = null;
                 AVLog.Log(LogSource.DeviceInfoCollector, "Device Info Collected:" + obj2.ToString(Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonConverter[0]) + "\n", true);
             }

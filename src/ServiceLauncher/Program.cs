@@ -262,7 +262,7 @@ namespace ServiceLauncher
 
                     // sc.exe requires a space after "binpath=" and "start="; the quotes around
                     // filepath keep a directory with spaces as one argument.
-                    ProcessStartInfo psi = new ProcessStartInfo("SC", "create " + ServiceBootstrap.AgentServiceName + " binpath=\"" + filepath + "\" start=auto");
+                    ProcessStartInfo psi = new ProcessStartInfo("SC", "create " + ServiceBootstrap.AgentServiceName + " binpath= \"" + filepath + "\" start= auto");
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
                     psi.WindowStyle = ProcessWindowStyle.Hidden;

@@ -185,12 +185,12 @@ namespace SelbeRia.Helpers
         public static JObject GetSigcheckResultFromCache(string filePath)
         {
             JObject result = null;
+            string fileSHA256 = null;
             try
             {
                 AVLog.Log(LogSource.SigCheck, "GetSigcheckResultFromCache: " + filePath + ", Start...", true);
                 if (jSigcheckResultCache != null)
                 {
-                    string fileSHA256 = null;
                     // TryGetValue leaves the hash null for an unseen path, which sends it to the
                     // hashing branch below.
                     InADictil.TryGetValue(filePath, out fileSHA256);
@@ -216,11 +216,8 @@ namespace SelbeRia.Helpers
                     result = ConvertSigcheckResultToJObjArray(filePath);
                     if (result != null)
                     {
-                        // The key comes from the result's own "SHA256" field, which is not among
-                        // the expected header keywords; if it is absent the indexer gives null,
-                        // the call throws, and the outer catch logs it, so nothing is cached or
-                        // saved.
-                        jSigcheckResultCache.Add(result["SHA256"].ToString(), result);
+                        // Stored under the file's SHA-256, the key the lookup above uses.
+                        jSigcheckResultCache[fileSHA256] = result;
                         SaveSigcheckResultCache();
                     }
                 }

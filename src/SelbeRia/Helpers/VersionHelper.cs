@@ -18,9 +18,8 @@ namespace SelbeRia.Helpers
         }
 
         /// <summary>
-        /// Returns 1, -1 or 0 by comparing dot-separated integer parts left to right. Only as many
-        /// parts as va has are compared, and vb is padded with "0". So "1.2" against "1.2.5" gives
-        /// 0. When vb has more parts than va, its extra parts are ignored.
+        /// Returns 1, -1 or 0 by comparing dot-separated integer parts left to right, over the
+        /// longer of the two; the shorter is padded with "0". So "1.2" against "1.2.5" gives -1.
         /// </summary>
         public static int CompareVersions(string va, string vb)
         {
@@ -33,6 +32,10 @@ namespace SelbeRia.Helpers
                 while (list2.Count < list.Count)
                 {
                     list2.Add("0");
+                }
+                while (list.Count < list2.Count)
+                {
+                    list.Add("0");
                 }
                 for (int i = 0; i < list.Count; i++)
                 {
