@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using PathProvider;
+using SelbeRia;
+using Xunit;
+
+namespace ServiceLauncher.Tests
+{
+    /// <summary>
+    /// One agent folder for the tests that call the agent's classes in this process: the paths are
+    /// set as Main sets them, so the settings, logs and tools are that folder's.
+    /// </summary>
+    public static class InProcessAgent
+    {
+        private static readonly Lazy<AgentFolder> folder = new Lazy<AgentFolder>(() =>
+        {
+            AgentFolder agent = new AgentFolder(extraSettings: new Dictionary<string, string>
+            {
+                { "DataCollection.Servers.PrimaryServer", "https://primary.example:8443" },
+                { "DataCollection.Servers.AllServers", "https://second.example:8443,https://third.example:8443" }
+            });
+            AppPaths.InstallationDir(agent.Dir);
+            AppPaths.SettingsFile(Path.Combine(agent.Dir, "info"));
+            AppPaths.ServerInfo(Path.Combine(agent.Dir, "data"));
+            Directory.CreateDirectory(Path.Combine(agent.Dir, "data", "agent"));
+            return agent;
+        });
+
+        public static AgentFolder Agent
+        {
+            get { return folder.Value; }
+        }
+
+        /// <summary>
+        /// Starts a collection as the Scheduler does and waits until it reports that it finished.
+        /// </summary>
+        public static void Collect(Scheduler.CollectionType type, Action collect)
+        {
+            Scheduler scheduler = new Scheduler(new AutoResetEvent(false), false);
+            collect();
+            Assert.True(AgentFolder.WaitFor(() => !scheduler.DueCollections(DateTime.Now).Contains(type)), type + " collection did not finish");
+        }
+    }
+}

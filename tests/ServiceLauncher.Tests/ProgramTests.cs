@@ -1,0 +1,91 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ServiceLauncher.Tests
+{
+    /// <summary>The built executable, started in a folder of the test's own as a person starts it.</summary>
+    public class ProgramTests
+    {
+        private static readonly string[] CollectorLogs = { "AutorunsCollector", "InventoryCollector", "EventLogCollector", "FileAnalysisCollector", "ThorAnalysisCollector", "SecuritySoftware" };
+
+        [Fact]
+        public void ConsoleRunStartsEveryCollectorAndStopsOnCtrlC()
+        {
+            using (AgentFolder agent = new AgentFolder())
+            {
+                // Whoever started the tests may ignore SIGINT, which the child would inherit; the
+                // agent gets the default handling, as in a terminal.
+                ProcessStartInfo info = new ProcessStartInfo("python3") { WorkingDirectory = agent.Dir, RedirectStandardOutput = true, UseShellExecute = false };
+                info.ArgumentList.Add("-c");
+                info.ArgumentList.Add("import os, signal, sys; signal.signal(signal.SIGINT, signal.SIG_DFL); os.execv(sys.argv[1], sys.argv[1:])");
+                info.ArgumentList.Add(Path.Combine(agent.Dir, "ServiceLauncher"));
+                StringBuilder output = new StringBuilder();
+                using (Process process = Process.Start(info))
+                {
+                    process.OutputDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
+                    process.BeginOutputReadLine();
+                    try
+                    {
+                        Assert.True(AgentFolder.WaitFor(() => { lock (output) { return output.ToString().Contains("Executing on console session"); } }));
+                        Assert.True(AgentFolder.WaitFor(() => CollectorLogs.All(x => Directory.Exists(Path.Combine(agent.Dir, "Logs", x)) && Directory.GetFiles(Path.Combine(agent.Dir, "Logs", x)).Any(f => new FileInfo(f).Length > 0))), "every collector writes its log");
+                        Assert.True(AgentFolder.WaitFor(() => agent.Received().Count(x => (string)x["type"] == "Device_Profile" && !string.IsNullOrEmpty((string)x["data"]["ip_address"])) == 6), "each inventory upload carries this machine's IP");
+
+                        agent.Run("kill", "-INT", process.Id.ToString());
+                        Assert.True(process.WaitForExit(30000));
+                    }
+                    finally
+                    {
+                        if (!process.HasExited) { process.Kill(); }
+                    }
+                    process.WaitForExit();
+                }
+                // Ctrl+C leaves Cancel false, so the process may end before "Service exited".
+                Assert.Contains("exited gracefully", output.ToString());
+            }
+        }
+
+        [Fact]
+        public void WithoutSettingsTheFailureIsLoggedAndMainReturns()
+        {
+            using (AgentFolder agent = new AgentFolder(withSettings: false))
+            {
+                (int exitCode, string output) = agent.Run(Path.Combine(agent.Dir, "ServiceLauncher"));
+
+                Assert.Equal(0, exitCode);
+                Assert.DoesNotContain("Executing on console session", output);
+                string[] log = Directory.GetFiles(Path.Combine(agent.Dir, "Logs", "ErrorLogger")).SelectMany(File.ReadAllLines).ToArray();
+                Assert.Contains(log, x => x.EndsWith("]~Could not find file '" + Path.Combine(agent.Dir, "5546") + "'."));
+            }
+        }
+
+        [Fact]
+        public void ServiceStartRegistersAndServiceUninstallReportsAndDeletes()
+        {
+            using (AgentFolder agent = new AgentFolder())
+            {
+                string launcher = Path.Combine(agent.Dir, "ServiceLauncher");
+                agent.Encrypt(File.ReadAllText(Path.Combine(AgentFolder.StubsDir, "uninstall-request.json")), Path.Combine(agent.Dir, "4990"));
+
+                string first = agent.Run(launcher, "service-start").Output;
+                Assert.Contains("Service Install Success", first);
+                // The service's program is named by a hidden string, so there is nothing to start.
+                Assert.Contains("Service Start Failed", first);
+                Assert.Contains("Service already installed", agent.Run(launcher, "service-start").Output);
+
+                Assert.Contains("Service Uninstall Success", agent.Run(launcher, "service-uninstall").Output);
+                JObject report = agent.Received().Single(x => x["info"] != null);
+                JObject info = JObject.Parse((string)report["info"]);
+                Assert.Equal(JTokenType.Null, info["2358"].Type);
+                Assert.Equal("sample-host", (string)info["hostname"]);
+
+                (int exitCode, string output) = agent.Run(Path.Combine(agent.Dir, "SC"), "delete", "8044");
+                Assert.NotEqual(0, exitCode);
+                Assert.Contains("does not exist", output);
+            }
+        }
+    }
+}
