@@ -18,6 +18,9 @@ import sys
 
 def make_handler(policies, record, files):
     class Handler(http.server.BaseHTTPRequestHandler):
+        # Keep-alive, as the agent's HTTP client expects of a connection it pools.
+        protocol_version = "HTTP/1.1"
+
         def answer(self, code, body, content_type="application/json"):
             self.send_response(code)
             self.send_header("Content-Type", content_type)
@@ -66,8 +69,6 @@ def main():
     parser.add_argument("--record", required=True)
     parser.add_argument("--files", required=True)
     options = parser.parse_args()
-    # The agent's collectors all call at once when it starts: a listen queue longer than the default five.
-    http.server.ThreadingHTTPServer.request_queue_size = 64
     server = http.server.ThreadingHTTPServer(("127.0.0.1", options.port), make_handler(options.policies, options.record, options.files))
     print("listening on 127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using SelbeRia;
 using SelbeRia.Autoruns;
@@ -186,6 +186,29 @@ namespace ServiceLauncher.Tests
             string installDir = Path.Combine(agent.Dir, "Thor", "packages", "ThorRuntime", "0.9.0");
             Assert.Equal("0.9.0", File.ReadAllText(Path.Combine(installDir, "driverVersion.txt")));
             Assert.Equal(Path.Combine(installDir, "thor-runtime.exe"), (string)JObject.Parse(File.ReadAllText(Path.Combine(agent.Dir, "ThorOut.txt")))["inputFile"]);
+        }
+
+        private int LogLines(string source, string text)
+        {
+            string folder = Path.Combine(agent.Dir, "Logs", source);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).SelectMany(File.ReadAllLines).Count(x => x.Contains(text)) : 0;
+        }
+
+        [Fact]
+        public void ServiceRunStartsEveryCollectionThroughTheScheduler()
+        {
+            (string Source, string Text)[] ends =
+            {
+                ("AutorunsCollector", "~ThreadCollection finished"), ("InventoryCollector", "~Finished"), ("EventLogCollector", "~Event log collection complete"),
+                ("FileAnalysisCollector", "~Completed File Hash Analysis"), ("ThorAnalysisCollector", "Ending ThorAnalysisCollector")
+            };
+            int[] before = ends.Select(x => LogLines(x.Source, x.Text)).ToArray();
+            int received = agent.Received().Count;
+
+            ServiceBootstrap.RunService(new AutoResetEvent(false));
+
+            Assert.True(AgentFolder.WaitFor(() => ends.Select((x, i) => LogLines(x.Source, x.Text) > before[i]).All(x => x)), "every collection finished");
+            Assert.Contains(agent.Received().Skip(received), x => (string)x["Op"] == "receiveAutorunsData");
         }
     }
 }
