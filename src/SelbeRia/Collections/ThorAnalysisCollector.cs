@@ -176,11 +176,11 @@ namespace SelbeRia.Collections
                                         catch { }
                                     }
 
-                                    Directory.CreateDirectory(Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips"));
-                                    string zipFile = DownloadThorPackage(baseUrl, Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips"), thorLogPath, thorVersion);
+                                    string zipDir = Directory.CreateDirectory(Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips")).FullName;
+                                    string zipFile = DownloadThorPackage(baseUrl, zipDir, thorLogPath, thorVersion);
                                     if (TextHelper.IsBlank(zipFile))
                                     {
-                                        zipFile = DownloadLocalThorPackage(baseFilePath, Path.Combine(PathProvider.AppPaths.GetBaseDirectory(), "ThorZips"), thorPackage, thorVersion);
+                                        zipFile = DownloadLocalThorPackage(baseFilePath, zipDir, thorPackage, thorVersion);
                                     }
 
                                     if (TextHelper.IsBlank(zipFile))
