@@ -53,7 +53,6 @@ def file_facts(path):
         "sha256": hashlib.sha256(content).hexdigest().upper(),
         "md5": hashlib.md5(content).hexdigest().upper(),
         "modified": datetime.datetime.fromtimestamp(os.path.getmtime(path)).isoformat(timespec="seconds"),
-        "head": content[:4],
     }
 
 
@@ -209,9 +208,7 @@ def file_check(args):
     path = entry.get("file_path") or job.get("file_path")
     result = {"flect_id": entry.get("flect_id"), "job_id": job.get("id"), "file_path": path, "exists": bool(path) and os.path.isfile(path)}
     if result["exists"]:
-        facts = file_facts(path)
-        facts.pop("head")
-        result.update(facts)
+        result.update(file_facts(path))
     write_json(config["outputPath"], result)
 
 
@@ -224,7 +221,6 @@ def thor_launcher(args):
             f.write("input file not found: %s\n" % path)
         sys.exit(1)
     facts = file_facts(path)
-    facts.pop("head")
     data = launch.get("data") or {}
     write_json(launch["outFile"], dict(facts, inputFile=path, correlationId=launch.get("correlationId"),
                                        invocationId=data.get("InvocationId"), machineIP=launch.get("machineIP"),
@@ -235,7 +231,8 @@ def sigcheck(args):
     """Prints one CSV header line and one quoted row describing the file: sigcheck "FILE" -c."""
     path = args[0]
     facts = file_facts(path)
-    head = facts["head"]
+    with open(path, "rb") as f:
+        head = f.read(4)
     kind = "ELF" if head == b"\x7fELF" else "PE" if head[:2] == b"MZ" else "Script" if head[:2] == b"#!" else "Data"
     row = {"Path": os.path.abspath(path), "Verified": "Unsigned", "Date": facts["modified"], "Publisher": "n/a",
            "Company": "n/a", "Description": "n/a", "Product": "n/a", "Product Version": "n/a",

@@ -98,10 +98,11 @@ namespace ServiceLauncher.Tests
             }
             using (Process process = Process.Start(info))
             {
-                string error = process.StandardError.ReadToEndAsync().Result;
+                // Both streams are read at once, so neither pipe can fill and stall the program.
+                System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return (process.ExitCode, output + error);
+                return (process.ExitCode, output + error.Result);
             }
         }
 

@@ -73,9 +73,9 @@ namespace ServiceLauncher.Tests
             {
                 payload["execution_time"] = window;
             }
-            JArray jobs = agent.Policies["service_type=checkfilehash"] as JArray;
-            jobs.Add(new JObject { { "flect_id", id }, { "orchestrator_id", "orch-1" }, { "id", id }, { "file_path", file }, { "payload", payload } });
-            Answer("service_type=checkfilehash", jobs);
+            JObject policies = agent.Policies;
+            ((JArray)policies["service_type=checkfilehash"]).Add(new JObject { { "flect_id", id }, { "orchestrator_id", "orch-1" }, { "id", id }, { "file_path", file }, { "payload", payload } });
+            agent.Policies = policies;
             return file;
         }
 
