@@ -17,11 +17,12 @@ namespace ServiceLauncher.Tests
         {
             using (AgentFolder agent = new AgentFolder())
             {
-                // Whoever started the tests may ignore SIGINT, which the child would inherit; the
-                // agent gets the default handling, as in a terminal.
+                // Whoever started the tests may ignore SIGINT or run in session 0 (which the agent
+                // takes for the service manager), and the child would inherit both; the agent gets
+                // the default handling and a session of its own, as in a terminal.
                 ProcessStartInfo info = new ProcessStartInfo("python3") { WorkingDirectory = agent.Dir, RedirectStandardOutput = true, UseShellExecute = false };
                 info.ArgumentList.Add("-c");
-                info.ArgumentList.Add("import os, signal, sys; signal.signal(signal.SIGINT, signal.SIG_DFL); os.execv(sys.argv[1], sys.argv[1:])");
+                info.ArgumentList.Add("import os, signal, sys; signal.signal(signal.SIGINT, signal.SIG_DFL); os.setsid(); os.execv(sys.argv[1], sys.argv[1:])");
                 info.ArgumentList.Add(Path.Combine(agent.Dir, "ServiceLauncher"));
                 StringBuilder output = new StringBuilder();
                 using (Process process = Process.Start(info))
