@@ -1,13 +1,23 @@
-// Stand-in for the Windows service manager's ServiceBase, used off Windows. Run only calls
-// OnStart; nothing here talks to a service manager.
+// Stand-in for the Windows service manager's ServiceBase, used off Windows. Run calls OnStart and
+// returns; a service manager off Windows stops a service with SIGTERM, which Run hands to OnStop
+// instead of ending the process, so the program's Main ends on its own.
+using System.Runtime.InteropServices;
+
 namespace System.ServiceProcess
 {
     public class ServiceBase
     {
         public string ServiceName { get; set; }
 
+        private static PosixSignalRegistration stopRequest;
+
         public static void Run(ServiceBase service)
         {
+            stopRequest = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                service.OnStop();
+            });
             service.OnStart(new string[0]);
         }
 

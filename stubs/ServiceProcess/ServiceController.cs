@@ -1,10 +1,14 @@
 // Stand-in for the Windows service manager's ServiceController, used off Windows. A service is
 // registered by the SC stand-in as a file "services/NAME" beside the executable, holding lines
-// "binpath=PATH" and "start=TYPE"; Start runs that program and keeps its process id in
-// "services/NAME.pid".
+// "binpath=PATH" and "start=TYPE". Start runs that program as a service manager does: detached
+// from the caller's console (input from /dev/null, output and errors appended to
+// "services/NAME.log") and in session 0, which off Windows is a session outside this machine's
+// view: a new process id namespace (unshare, as root). Its process id goes to "services/NAME.pid".
+// Stop sends SIGTERM, as a service manager off Windows does, and waits for the service to end.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace System.ServiceProcess
@@ -57,7 +61,12 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException("Cannot start service " + mName + " on computer '.': the program '" + binPath + "' does not exist.");
             }
-            Process process = Process.Start(new ProcessStartInfo(binPath) { UseShellExecute = false });
+            ProcessStartInfo info = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
+            info.ArgumentList.Add("-c");
+            info.ArgumentList.Add("exec setsid unshare --pid --fork --mount-proc \"$0\" < /dev/null >> \"$1\" 2>&1");
+            info.ArgumentList.Add(binPath);
+            info.ArgumentList.Add(ServiceFile + ".log");
+            Process process = Process.Start(info);
             File.WriteAllText(PidFile, process.Id.ToString());
         }
 
@@ -76,7 +85,9 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException("Cannot stop service " + mName + ": it is not running.");
             }
-            process.Kill();
+            // The service leads a process group of its own; SIGTERM goes to the group, so it
+            // reaches the program inside the namespace.
+            kill(-process.Id, SIGTERM);
             process.WaitForExit();
             File.Delete(PidFile);
         }
@@ -84,6 +95,11 @@ namespace System.ServiceProcess
         public void Dispose()
         {
         }
+
+        private const int SIGTERM = 15;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int kill(int pid, int signal);
 
         private Process ServiceProcess()
         {

@@ -11,7 +11,8 @@ namespace ServiceLauncher.Tests
 {
     /// <summary>
     /// One agent folder for the tests that call the agent's classes in this process: the paths are
-    /// set as Main sets them, so the settings, logs and tools are that folder's.
+    /// set as Main sets them, so the settings, logs and tools are that folder's. It is removed,
+    /// with its server stand-in, when the test run ends.
     /// </summary>
     public static class InProcessAgent
     {
@@ -26,6 +27,7 @@ namespace ServiceLauncher.Tests
             AppPaths.SettingsFile(Path.Combine(agent.Dir, "info"));
             AppPaths.ServerInfo(Path.Combine(agent.Dir, "data"));
             Directory.CreateDirectory(Path.Combine(agent.Dir, "data", "agent"));
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => agent.Dispose();
             return agent;
         });
 

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -64,7 +65,7 @@ namespace ServiceLauncher.Tests
         }
 
         [Fact]
-        public void ServiceStartRegistersAndServiceUninstallReportsAndDeletes()
+        public void ServiceStartRunsTheServiceAndServiceUninstallReportsStopsAndDeletes()
         {
             using (AgentFolder agent = new AgentFolder())
             {
@@ -73,11 +74,17 @@ namespace ServiceLauncher.Tests
 
                 string first = agent.Run(launcher, "service-start").Output;
                 Assert.Contains("Service Install Success", first);
-                // The service's program is named by a hidden string, so there is nothing to start.
-                Assert.Contains("Service Start Failed", first);
+                Assert.Contains("Service Start Success", first);
+                int pid = int.Parse(File.ReadAllText(Path.Combine(agent.Dir, "services", "8044.pid")));
+                Func<bool> running = () => { try { return !Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return false; } };
+                Assert.True(AgentFolder.WaitFor(() => agent.Received().Any(x => (string)x["Op"] == "receiveAutorunsData")), "the service's Autoruns upload arrives");
+                Assert.True(running());
                 Assert.Contains("Service already installed", agent.Run(launcher, "service-start").Output);
 
                 Assert.Contains("Service Uninstall Success", agent.Run(launcher, "service-uninstall").Output);
+                Assert.False(running());
+                // The stop request reached OnStop, which stops the Scheduler.
+                Assert.Contains(Directory.GetFiles(Path.Combine(agent.Dir, "Logs", "ErrorLogger")).SelectMany(File.ReadAllLines), x => x.EndsWith("]~Scheduler stopping"));
                 JObject report = agent.Received().Single(x => x["info"] != null);
                 JObject info = JObject.Parse((string)report["info"]);
                 Assert.Equal(JTokenType.Null, info["2358"].Type);
