@@ -3,8 +3,9 @@
 
 The build copies this one script next to the executable under each tool's name, and the name it
 is started under picks the tool: Autoruns_Adapter.exe, MSCAgent.exe, DORDETOEventLogger.exe,
-CalbetroFileCheck.ps1, ThorLauncher.exe and sigcheck64.exe. Each reads the config its collector
-writes, works on this machine (Linux) and writes the output file its collector reads.
+CalbetroFileCheck.ps1, ThorLauncher.exe, sigcheck64.exe and the security software tool, whose
+name, like its config's fields, is hidden in the agent and so is its key 16388. Each reads the config
+its collector writes, works on this machine (Linux) and writes the output file its collector reads.
 """
 import datetime
 import glob
@@ -241,6 +242,24 @@ def sigcheck(args):
     print(",".join('"%s"' % v.replace('"', "") for v in row.values()))
 
 
+def security_software(args):
+    """For each key of the collection, the installed packages whose name holds it: 16388 290CONFIG290.
+
+    The config's fields, the collection's and the result file's name are the keys the agent sends.
+    """
+    config = read_json(" ".join(args)[len("290"):-len("290")])
+    collection = json.loads(config["39238"])
+    os.makedirs(config["40200"], exist_ok=True)
+    packages = installed_software()
+    lines = []
+    for item in collection["17038"]["39998"]:
+        key = item["40028"]
+        found = [p for p in packages if key.lower() in p["name"].lower()]
+        write_json(os.path.join(config["40200"], "40066%s29040" % key), {"key": key, "packages": found, "17734": socket.gethostname()})
+        lines.append("%s: %d installed packages" % (key, len(found)))
+    write_log(config["17182"], lines)
+
+
 TOOLS = {
     "autoruns_adapter.exe": autoruns_adapter,
     "mscagent.exe": msc_agent,
@@ -248,6 +267,7 @@ TOOLS = {
     "calbetrofilecheck.ps1": file_check,
     "thorlauncher.exe": thor_launcher,
     "sigcheck64.exe": sigcheck,
+    "16388": security_software,
 }
 
 if __name__ == "__main__":

@@ -194,6 +194,38 @@ namespace ServiceLauncher.Tests
             return Directory.Exists(folder) ? Directory.GetFiles(folder).SelectMany(File.ReadAllLines).Count(x => x.Contains(text)) : 0;
         }
 
+        private static JObject SecurityCollection(string name, params string[] keys)
+        {
+            return new JObject { { "25684", name }, { "17038", new JObject { { "17062", "60" }, { "39998", new JArray(keys.Select(x => new JObject { { "40028", x } })) } } } };
+        }
+
+        private JObject[] SecuritySoftwareUploads(params JObject[] collections)
+        {
+            Answer("1576=16714", new JArray(collections));
+            int before = agent.Received().Count;
+            InProcessAgent.Collect(Scheduler.CollectionType.SecuritySoftware, new SecuritySoftware().Collect);
+            return agent.Received().Skip(before).Where(x => (string)x["1576"] == "40440").ToArray();
+        }
+
+        [Fact]
+        public void SecuritySoftwareUploadsEachKeysResultWithThisMachinesName()
+        {
+            JObject[] uploads = SecuritySoftwareUploads(SecurityCollection("sample", "openssl", "bash"));
+
+            Assert.Equal(new[] { "openssl", "bash" }, uploads.Select(x => (string)x["17796"]["key"]));
+            Assert.All(uploads, x => Assert.Equal(Environment.MachineName, (string)x["17796"]["17734"]));
+            Assert.Contains(uploads[0]["17796"]["packages"], x => (string)x["name"] == "openssl");
+        }
+
+        [Fact]
+        public void SecuritySoftwareCollectionWithoutKeysFailsAloneAndTheNextIsUploaded()
+        {
+            JObject[] uploads = SecuritySoftwareUploads(SecurityCollection("no-keys"), SecurityCollection("sample", "bash"));
+
+            Assert.Equal("bash", (string)uploads.Single()["17796"]["key"]);
+            Assert.True(AgentFolder.WaitFor(() => LogLines("SecuritySoftware", "~40498no-keys290") > 0), "the collection without keys is logged as failed");
+        }
+
         [Fact]
         public void ServiceRunStartsEveryCollectionThroughTheScheduler()
         {
