@@ -61,6 +61,33 @@ namespace ServiceLauncher.Tests
         }
 
         [Fact]
+        public void RegistryKeysAndValuesAreWrittenAndReadBackThroughWMI()
+        {
+            const uint localMachine = 0x80000002;
+            string registryFile = Path.Combine(AppContext.BaseDirectory, "registry.json");
+            File.WriteAllText(registryFile, "{ \"2147483650\": { \"SOFTWARE\": {}, \"SOFTWARE\\\\Vendor\": { \"Count\": 4294967295, \"Blob\": [ 1, 2, 255 ] } } }");
+            try
+            {
+                RegWMIHelper.CreateRegKey(localMachine, @"SOFTWARE\Vendor\Agent");
+                RegWMIHelper.SetRegStringValue(localMachine, @"SOFTWARE\Vendor\Agent", "Name", "endpoint");
+
+                Assert.Equal(new[] { "Agent" }, RegWMIHelper.GetRegKeys(localMachine, @"software\vendor"));
+                Assert.Equal(new[] { "Name" }, RegWMIHelper.GetRegKeyValueNames(localMachine, @"SOFTWARE\Vendor\Agent"));
+                Assert.Equal("endpoint", RegWMIHelper.GetRegStringValue(localMachine, @"SOFTWARE\VENDOR\AGENT", "name"));
+                Assert.Equal(4294967295L, RegWMIHelper.GetRegLongValue(localMachine, @"SOFTWARE\Vendor", "Count"));
+                Assert.Equal(new byte[] { 1, 2, 255 }, RegWMIHelper.GetRegBytesValue(localMachine, @"SOFTWARE\Vendor", "Blob"));
+
+                Assert.Null(RegWMIHelper.GetRegStringValue(localMachine, @"SOFTWARE\Vendor\Agent", "Missing"));
+                Assert.Equal(0L, RegWMIHelper.GetRegLongValue(localMachine, @"SOFTWARE\Missing", "Count"));
+                Assert.Empty(RegWMIHelper.GetRegKeys(localMachine, @"SOFTWARE\Missing"));
+            }
+            finally
+            {
+                File.Delete(registryFile);
+            }
+        }
+
+        [Fact]
         public void ChangeCurrentServerMovesThroughTheServersAndWrapsToThePrimary()
         {
             DataCollectionServers.CurrentServer = "";
