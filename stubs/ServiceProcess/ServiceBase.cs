@@ -9,6 +9,7 @@ namespace System.ServiceProcess
     {
         public string ServiceName { get; set; }
 
+        // Held so that the SIGTERM handler stays registered for the life of the service.
         private static PosixSignalRegistration stopRequest;
 
         public static void Run(ServiceBase service)

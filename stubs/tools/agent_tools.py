@@ -3,9 +3,10 @@
 
 The build copies this one script next to the executable under each tool's name, and the name it
 is started under picks the tool: Autoruns_Adapter.exe, MSCAgent.exe, DORDETOEventLogger.exe,
-CalbetroFileCheck.ps1, ThorLauncher.exe, sigcheck64.exe and the security software tool, whose
-name, like its config's fields, is hidden in the agent and so is its key 16388. Each reads the config
-its collector writes, works on this machine (Linux) and writes the output file its collector reads.
+CalbetroFileCheck.ps1, ThorLauncher.exe, sigcheck64.exe and 16388, the security software tool
+(its name and its config's fields are hidden strings, so it answers to their keys). Each reads the
+config its collector writes, works on this machine (Linux) and writes the output file its collector
+reads.
 """
 import datetime
 import glob
