@@ -4,7 +4,6 @@ namespace System.Management
 {
     public enum ImpersonationLevel
     {
-        Default,
         Impersonate
     }
 
@@ -25,10 +24,7 @@ namespace System.Management
     {
         public ManagementPath(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
     }
 
     public class ManagementScope
