@@ -224,6 +224,8 @@ namespace ServiceLauncher.Tests
 
             Assert.Equal("bash", (string)uploads.Single()["17796"]["key"]);
             Assert.True(AgentFolder.WaitFor(() => LogLines("SecuritySoftware", "~40498no-keys290") > 0), "the collection without keys is logged as failed");
+            // No collections at all: nothing is uploaded, and the collection still finishes.
+            Assert.Empty(SecuritySoftwareUploads());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -61,6 +62,33 @@ namespace ServiceLauncher.Tests
                 Assert.DoesNotContain("Executing on console session", output);
                 string[] log = Directory.GetFiles(Path.Combine(agent.Dir, "Logs", "ErrorLogger")).SelectMany(File.ReadAllLines).ToArray();
                 Assert.Contains(log, x => x.EndsWith("]~Could not find file '" + Path.Combine(agent.Dir, "5546") + "'."));
+            }
+        }
+
+        [Fact]
+        public void WithoutADeviceGuidEachCollectorStillEndsItsPass()
+        {
+            using (AgentFolder agent = new AgentFolder(extraSettings: new Dictionary<string, string> { { "DeviceGuid", "" } }))
+            {
+                (string Source, string Text)[] ends =
+                {
+                    ("AutorunsCollector", "~ThreadCollection finished"), ("InventoryCollector", "~Finished"), ("EventLogCollector", "~Event log collection complete"),
+                    ("FileAnalysisCollector", "~Completed File Hash Analysis"), ("ThorAnalysisCollector", "~**********Ending ThorAnalysisCollector***********")
+                };
+                using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(agent.Dir, "ServiceLauncher")) { WorkingDirectory = agent.Dir, RedirectStandardOutput = true, UseShellExecute = false }))
+                {
+                    process.BeginOutputReadLine();
+                    try
+                    {
+                        Assert.True(AgentFolder.WaitFor(() => ends.All(x => Directory.Exists(Path.Combine(agent.Dir, "Logs", x.Source))
+                            && Directory.GetFiles(Path.Combine(agent.Dir, "Logs", x.Source)).SelectMany(File.ReadAllLines).Any(l => l.EndsWith(x.Text)))), "every collector logs its end");
+                    }
+                    finally
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
+                }
             }
         }
 

@@ -257,10 +257,12 @@ namespace SelbeRia.Autoruns
                 AVLog.Log(LogSource.AutorunsCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.AutorunsCollector, e.StackTrace ?? "", false);
             }
-
-            // Let the scheduler know we're done with this iteration
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Autoruns);
-            AVLog.Log(LogSource.AutorunsCollector, "ThreadCollection finished", false);
+            finally
+            {
+                // Let the scheduler know we're done with this iteration, also after an early return
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Autoruns);
+                AVLog.Log(LogSource.AutorunsCollector, "ThreadCollection finished", false);
+            }
         }
     }
 }

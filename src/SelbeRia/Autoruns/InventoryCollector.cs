@@ -321,12 +321,13 @@ namespace SelbeRia.Autoruns
                 AVLog.Log(LogSource.InventoryCollector, Exception2.StackTrace ?? "", false);
 
             }
-
-            // This runs after a normal finish, after a caught error and after the early return is
-            // skipped. It does not run on the DeviceId return above, because that return leaves
-            // the method before reaching here.
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Inventory);
-            AVLog.Log(LogSource.InventoryCollector, "Finished", false);
+            finally
+            {
+                // This runs after a normal finish, after a caught error and after the DeviceId
+                // return above.
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Inventory);
+                AVLog.Log(LogSource.InventoryCollector, "Finished", false);
+            }
 
 
         }

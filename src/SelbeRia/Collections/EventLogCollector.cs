@@ -194,8 +194,11 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.EventLogCollector, ex2.Message ?? "", false);
                 AVLog.Log(LogSource.EventLogCollector, ex2.StackTrace ?? "", false);
             }
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
-            AVLog.Log(LogSource.EventLogCollector, "Event log collection complete", false);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
+                AVLog.Log(LogSource.EventLogCollector, "Event log collection complete", false);
+            }
         }
 
         /// <summary>

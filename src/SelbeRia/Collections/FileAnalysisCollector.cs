@@ -296,13 +296,14 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.FileAnalysisCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.FileAnalysisCollector, e.StackTrace ?? "", false);
             }
+            finally
+            {
+                // Reached after the job loop, a caught exception and the early returns for a
+                // missing GUID or an empty result.
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.FileAnalysis);
 
-
-            // Reached after the job loop or a caught exception. The early returns for a missing
-            // GUID or an empty result leave without this call.
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.FileAnalysis);
-
-            AVLog.Log(LogSource.FileAnalysisCollector, "Completed File Hash Analysis", false);
+                AVLog.Log(LogSource.FileAnalysisCollector, "Completed File Hash Analysis", false);
+            }
         }
 
         /// <summary>

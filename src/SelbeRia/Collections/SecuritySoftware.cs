@@ -53,7 +53,7 @@ namespace SelbeRia.Collections
                 string deviceGuid = SettingsProvider.GetInstance().GetDeviceGuid();
                 AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(1547040316 ^ 1547028772) + deviceGuid + StringTable.Get(unchecked(25530145 - -19195826) ^ 44720877), false);
 
-                // A missing device GUID ends the run early. The finally-style code after the try
+                // A missing device GUID ends the run early. The finally block after the try
                 // still calls CollectionFinished.
                 if (string.IsNullOrEmpty(deviceGuid))
                 {
@@ -332,13 +332,15 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.SecuritySoftware, e.Message ?? "", false);
                 AVLog.Log(LogSource.SecuritySoftware, e.StackTrace ?? "", false);
             }
+            finally
+            {
+                // The scheduler is told the collection finished on every path: after an early
+                // return, an exception, or success. An early return inside the try skips only the
+                // cleanup statements.
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SecuritySoftware);
 
-            // This sits outside the try blocks, so the scheduler is told the collection finished
-            // on every path: after an early return, an exception, or success. An early return
-            // inside the try skips only the cleanup statements.
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SecuritySoftware);
-
-            AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(1863060477 ^ 1863057501), true);
+                AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(1863060477 ^ 1863057501), true);
+            }
         }
 
         /// <summary>

@@ -339,8 +339,11 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.ThorAnalysisCollector, ex.Message?? "", false);
                 AVLog.Log(LogSource.ThorAnalysisCollector, ex.StackTrace?? "", false);
             }
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
-            AVLog.Log(LogSource.ThorAnalysisCollector, "**********Ending ThorAnalysisCollector***********", false);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
+                AVLog.Log(LogSource.ThorAnalysisCollector, "**********Ending ThorAnalysisCollector***********", false);
+            }
         }
 
         private static bool IsInsideDirectory(string baseDir, string path)
