@@ -62,6 +62,8 @@ namespace ServiceLauncher.Tests
 
             JObject flags = JObject.Parse(File.ReadAllText(Path.Combine(agent.Dir, "EventLogTemp\\output.txt")));
             Assert.Equal(new[] { "System", "Application", "dpkg" }, flags.Properties().Select(x => x.Name));
+            JObject config = JObject.Parse(File.ReadAllText(Path.Combine(agent.Dir, "EventLogTemp\\eventlog.json")));
+            Assert.Equal(SettingsProvider.GetInstance().GetDeviceGuid(), (string)config["AgentGUID"]);
         }
 
         private string FileJob(string id, string freq, string window = null)

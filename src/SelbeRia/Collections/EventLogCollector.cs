@@ -27,7 +27,7 @@ namespace SelbeRia.Collections
         /// GetEvtLastUpdatedTimeString subtracts it from the current time when a channel has no
         /// stored time yet.
         /// </summary>
-        private int newlyCreatedTimeOffset;
+        private long newlyCreatedTimeOffset;
 
         public EventLogCollector()
         {
@@ -40,7 +40,7 @@ namespace SelbeRia.Collections
             // any letter case. Any other content leaves it off.
             isInDebugMode = File.Exists(path) && File.ReadAllText(path).Trim().ToLower() == "true";
             TimeSpan timeSpan = (DateTimeOffset)dateTime - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
-            newlyCreatedTimeOffset = (int)Math.Round(timeSpan.TotalMilliseconds);
+            newlyCreatedTimeOffset = (long)Math.Round(timeSpan.TotalMilliseconds);
             Console.WriteLine("EventLogCollector Initialized");
         }
 
@@ -134,7 +134,7 @@ namespace SelbeRia.Collections
                                 JObject val4 = new JObject();
                                 val4.Add("Locale", "zh-CN");
                                 val4.Add("OutputPath", text4);
-                                val4.Add("AgentGUID", SettingsProvider.GetInstance().GetSetting("APIURL"));
+                                val4.Add("AgentGUID", deviceGuid);
                                 val4.Add("Flags", text5);
                                 val4.Add("Debug", true);
                                 val4.Add("OutputJSON", val3);
@@ -472,7 +472,8 @@ namespace SelbeRia.Collections
                         {
                             text = text + "'" + item.Value.ToString();
                         }
-                        if (item.Value.Type.ToString() != "Array")
+                        // A nested object's terms are closed already.
+                        if (item.Value.Type.ToString() != "Array" && !(item.Value is JObject))
                         {
                             text += "'";
                         }
