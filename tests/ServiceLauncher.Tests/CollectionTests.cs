@@ -190,6 +190,34 @@ namespace ServiceLauncher.Tests
             Assert.Equal(Path.Combine(installDir, "thor-runtime.exe"), (string)JObject.Parse(File.ReadAllText(Path.Combine(agent.Dir, "ThorOut.txt")))["inputFile"]);
         }
 
+        [Fact]
+        public void ThorPackageThatDoesNotUnpackIsInstalledAgainOnTheNextRun()
+        {
+            string package = Path.Combine(agent.FilesDir, "torvonix_v2", "invoker", "fileoperations", "download", "thor-runtime", "1.0.0");
+            string installDir = Path.Combine(agent.Dir, "Thor", "packages", "ThorRuntime", "1.0.0");
+            if (Directory.Exists(installDir))
+            {
+                Directory.Delete(installDir, true);
+            }
+            Invocations("inv-unpack");
+            byte[] zip = File.ReadAllBytes(package);
+            File.WriteAllText(package, "not a zip archive");
+            try
+            {
+                InProcessAgent.Collect(Scheduler.CollectionType.Thor, new ThorAnalysisCollector().Collect);
+            }
+            finally
+            {
+                File.WriteAllBytes(package, zip);
+            }
+            Assert.False(File.Exists(Path.Combine(installDir, "driverVersion.txt")));
+
+            InProcessAgent.Collect(Scheduler.CollectionType.Thor, new ThorAnalysisCollector().Collect);
+
+            Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(installDir, "driverVersion.txt")));
+            Assert.True(File.Exists(Path.Combine(installDir, "thor-runtime.exe")));
+        }
+
         private int LogLines(string source, string text)
         {
             string folder = Path.Combine(agent.Dir, "Logs", source);

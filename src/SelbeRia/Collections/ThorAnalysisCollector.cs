@@ -196,7 +196,15 @@ namespace SelbeRia.Collections
 										ZipFile.ExtractToDirectory(zipFile, installDir);
                                         AVLog.Log(LogSource.ThorAnalysisCollector, "Thor was extracted to " + installDir + ".", false);
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        // No version file is written for a package that did not
+                                        // extract, so the next run installs it again.
+                                        AVLog.Log(LogSource.ThorAnalysisCollector, "Exception while trying to extract " + zipFile, false);
+                                        AVLog.Log(LogSource.ThorAnalysisCollector, ex.Message ?? "", false);
+                                        AVLog.Log(LogSource.ThorAnalysisCollector, ex.StackTrace ?? "", false);
+                                        continue;
+                                    }
 
                                     try
                                     {
