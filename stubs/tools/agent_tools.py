@@ -6,7 +6,7 @@ is started under picks the tool: Autoruns_Adapter.exe, MSCAgent.exe, DORDETOEven
 CalbetroFileCheck.ps1, ThorLauncher.exe, sigcheck64.exe and 16388, the security software tool
 (its name and its config's fields are hidden strings, so it answers to their keys). Each reads the
 config its collector writes, works on this machine (Linux) and writes the output file its collector
-reads.
+reads. As powershell.exe it stands in for PowerShell, which the agent starts its script with.
 """
 import datetime
 import glob
@@ -243,6 +243,12 @@ def sigcheck(args):
     print(",".join('"%s"' % v.replace('"', "") for v in row.values()))
 
 
+def powershell(args):
+    """Runs the script named after -File with the arguments after it: powershell ... -File SCRIPT ARGS."""
+    script = [a.lower() for a in args].index("-file") + 1
+    os.execv(args[script], args[script:])
+
+
 def security_software(args):
     """For each key of the collection, the installed packages whose name holds it: 16388 290CONFIG290.
 
@@ -268,6 +274,7 @@ TOOLS = {
     "calbetrofilecheck.ps1": file_check,
     "thorlauncher.exe": thor_launcher,
     "sigcheck64.exe": sigcheck,
+    "powershell.exe": powershell,
     "16388": security_software,
 }
 

@@ -27,6 +27,9 @@ namespace ServiceLauncher.Tests
             AppPaths.SettingsFile(Path.Combine(agent.Dir, "info"));
             AppPaths.ServerInfo(Path.Combine(agent.Dir, "data"));
             Directory.CreateDirectory(Path.Combine(agent.Dir, "data", "agent"));
+            // A tool started by name (powershell.exe) is found beside the executable; here the
+            // executable is the test host, so the folder goes on the path.
+            Environment.SetEnvironmentVariable("PATH", agent.Dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             AppDomain.CurrentDomain.ProcessExit += (sender, args) => agent.Dispose();
             return agent;
         });

@@ -181,7 +181,8 @@ namespace SelbeRia.Collections
                                         AVLog.Log(LogSource.FileAnalysisCollector, "FileConfig2Location " + exeTemplatePath, true);
                                         AVLog.Log(LogSource.FileAnalysisCollector, "Template Json Path " + templateJSONFileLocation, true);
 
-                                        ProcessStartInfo CalbetroFileHashChecker = new ProcessStartInfo(executablePath);
+                                        // The checker is a PowerShell script, so PowerShell runs it.
+                                        ProcessStartInfo CalbetroFileHashChecker = new ProcessStartInfo("powershell.exe");
 
                                         // Old config and output files are deleted first, so an
                                         // output read below can only come from this run.
@@ -232,7 +233,7 @@ namespace SelbeRia.Collections
                                         AVLog.Log(LogSource.FileAnalysisCollector, "Template post apicall output Json Path", true);
 
 
-                                        CalbetroFileHashChecker.Arguments = "\"" + templateJSONFileLocation + "\"";
+                                        CalbetroFileHashChecker.Arguments = "-ExecutionPolicy Bypass -File \"" + executablePath + "\" \"" + templateJSONFileLocation + "\"";
                                         CalbetroFileHashChecker.UseShellExecute = false;
                                         CalbetroFileHashChecker.CreateNoWindow = true;
 
@@ -240,7 +241,7 @@ namespace SelbeRia.Collections
                                         // start, as the process reads both.
                                         FileAccessHelper.ExternalTool.EnsureAccess(executablePath, templateJSONFileLocation);
 
-                                        Process FileHashCheckerProcess = Process.Start(CalbetroFileHashChecker);
+                                        using Process FileHashCheckerProcess = Process.Start(CalbetroFileHashChecker);
 
                                         // Files are checked one at a time. There is no timeout, so
                                         // a checker that never exits blocks this worker and every
@@ -328,22 +329,22 @@ namespace SelbeRia.Collections
                     // P1M is taken as a fixed 30 days, not a calendar month. The test is strict:
                     // with P1D and a last run at time T, the job is due only after T plus 24
                     // hours.
-                    if (freq.Equals("P1M"))
+                    if ("P1M".Equals(freq))
                     {
                         shouldUpdate = DateTime.Now > updatedDate.AddDays(30);
                     }
-                    else if (freq.Equals("P1W"))
+                    else if ("P1W".Equals(freq))
                     {
                         shouldUpdate = DateTime.Now > updatedDate.AddDays(7);
                     }
-                    else if(freq.Equals("P1D"))
+                    else if("P1D".Equals(freq))
                     {
                         shouldUpdate = DateTime.Now > updatedDate.AddDays(1);
                     }
                     else
                     {
-                        // Any other frequency, including one not in this list, makes the job due
-                        // on every pass.
+                        // Any other frequency, including one not in this list or none, makes the
+                        // job due on every pass.
                         shouldUpdate = true;
                     }
 
