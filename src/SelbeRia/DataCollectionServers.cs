@@ -30,7 +30,8 @@ namespace SelbeRia
               // it.
               DataCollectionServers.CurrentServer = string.IsNullOrEmpty(DataCollectionServers.CurrentServer) ? SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer") : DataCollectionServers.CurrentServer;
               ErrorLogger.Log("Current Servers List: " + string.Join(",", DataCollectionServers.AvailableServers) + " are available serversList", false);
-              int index = DataCollectionServers.AvailableServers.FindIndex(server => server == DataCollectionServers.CurrentServer);
+              // The current server is held decoded, so each entry is compared decoded.
+              int index = DataCollectionServers.AvailableServers.FindIndex(server => DataCollectionServers.DecodeRawServerInfo(server) == DataCollectionServers.CurrentServer);
               // An index of -1 (current not in the list) or the last index both restart the scan
               // at 0. With [P, A, B], current A gives B, and current B wraps to P.
               if (index == -1 || index == DataCollectionServers.AvailableServers.Count - 1)
@@ -41,7 +42,7 @@ namespace SelbeRia
                 // The scan passes over the current entry and any empty entries from doubled or
                 // trailing commas. If no other entry qualifies, the current server and its
                 // timestamp stay as they were.
-                if (!DataCollectionServers.CurrentServer.Equals(DataCollectionServers.AvailableServers[i]) && !string.IsNullOrEmpty(DataCollectionServers.AvailableServers[i]))
+                if (!DataCollectionServers.CurrentServer.Equals(DataCollectionServers.DecodeRawServerInfo(DataCollectionServers.AvailableServers[i])) && !string.IsNullOrEmpty(DataCollectionServers.AvailableServers[i]))
                 {
                   DataCollectionServers.CurrentServer = DataCollectionServers.AvailableServers[i];
                   DataCollectionServers.CurrentServer = DataCollectionServers.DecodeRawServerInfo(DataCollectionServers.CurrentServer);
@@ -76,7 +77,7 @@ namespace SelbeRia
             if (!server.StartsWith("http"))
               server = strArray[0] + "//" + server;
             // Any colon in the entry counts as already having port details.
-            if (!server.Contains(":"))
+            if (!rawServer.Contains(":"))
               server = server + ":" + strArray[3] + ":" + strArray[4];
           }
           catch (Exception ex)

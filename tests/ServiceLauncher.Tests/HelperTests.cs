@@ -97,6 +97,8 @@ namespace ServiceLauncher.Tests
             DataCollectionServers.ChangeCurrentServer();
             Assert.Equal("https://third.example:8443", DataCollectionServers.CurrentServer);
             DataCollectionServers.ChangeCurrentServer();
+            Assert.Equal("https://fourth.example:8443", DataCollectionServers.CurrentServer);
+            DataCollectionServers.ChangeCurrentServer();
             Assert.Equal("https://primary.example:8443", DataCollectionServers.CurrentServer);
         }
     }

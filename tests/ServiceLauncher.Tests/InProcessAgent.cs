@@ -21,7 +21,7 @@ namespace ServiceLauncher.Tests
             AgentFolder agent = new AgentFolder(extraSettings: new Dictionary<string, string>
             {
                 { "DataCollection.Servers.PrimaryServer", "https://primary.example:8443" },
-                { "DataCollection.Servers.AllServers", "https://second.example:8443,https://third.example:8443" }
+                { "DataCollection.Servers.AllServers", "https://second.example:8443,third.example:8443,https://fourth.example:8443" }
             });
             AppPaths.InstallationDir(agent.Dir);
             AppPaths.SettingsFile(Path.Combine(agent.Dir, "info"));
