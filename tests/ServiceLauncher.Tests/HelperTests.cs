@@ -25,6 +25,15 @@ namespace ServiceLauncher.Tests
             JObject cache = JObject.Parse(File.ReadAllText(Path.Combine(agent.Dir, "data", "agent", "signature", "sigcheckresultcache.txt")));
             Assert.Equal(file, (string)cache[Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)))]["Path"]);
 
+            // A file that another program holds locked cannot be hashed, and is checked all the same.
+            string locked = Path.Combine(agent.Dir, "locked.bin");
+            File.WriteAllText(locked, "a locked file");
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal(locked, (string)SigCheckHelper.GetSigcheckResultFromCache(locked)["Path"]);
+                Assert.Equal(locked, (string)SigCheckHelper.GetSigcheckResultFromCache(locked)["Path"]);
+            }
+
             string tool = Path.Combine(agent.Dir, "sigcheck64.exe");
             File.Move(tool, tool + ".away");
             try

@@ -198,10 +198,11 @@ namespace SelbeRia.Helpers
                     {
                         // ComputeSha256 returns null if the file cannot be read.
                         fileSHA256 = FileHasher.ComputeSha256(filePath);
-                        InADictil.Add(filePath, fileSHA256);
+                        InADictil[filePath] = fileSHA256;
                     }
-                    // The hash is used directly as the cache key.
-                    var t = jSigcheckResultCache[fileSHA256];
+                    // The hash is used directly as the cache key; without a hash the file is
+                    // checked without the cache.
+                    var t = fileSHA256 == null ? null : jSigcheckResultCache[fileSHA256];
 
                     if (t != null && t is JObject)
                     {
@@ -214,7 +215,7 @@ namespace SelbeRia.Helpers
                 if (result == null)
                 {
                     result = ConvertSigcheckResultToJObjArray(filePath);
-                    if (result != null)
+                    if (result != null && fileSHA256 != null)
                     {
                         // Stored under the file's SHA-256, the key the lookup above uses.
                         jSigcheckResultCache[fileSHA256] = result;
