@@ -99,7 +99,8 @@ namespace StringUtilities
                         }
                         else if (tgtStr.ToLower().TrimStart(@"/\".ToCharArray()).IndexOf(_v.Value.ToLower()) == 0)
                         {
-                            tgtStr = tgtStr.Replace(_v.Value.ToLower(), "%" + _v.Key + "%" + @"\");
+                            // A separator is added only where the path has none after the value.
+                            tgtStr = tgtStr.Replace(_v.Value.ToLower() + @"\", "%" + _v.Key + "%" + @"\").Replace(_v.Value.ToLower(), "%" + _v.Key + "%" + @"\");
                             tgtStr = tgtStr.ToLower();
                             continue;
                         }
@@ -145,10 +146,8 @@ namespace StringUtilities
 
                                     try
                                     {
-                                        // Index 1 past the match skips the separator directly
-                                        // after the value, so the check falls on the next path
-                                        // segment.
-                                        charright = tgtStr.ToLower()[_indexleft + _v.Value.ToLower().Length + 1];//skip "/"
+                                        // The character directly after the value must end it.
+                                        charright = tgtStr.ToLower()[_indexleft + _v.Value.ToLower().Length];
                                         _isRightOK = true;
                                     }
                                     catch
