@@ -36,8 +36,8 @@ namespace SelbeRia
                 }
                 catch { }
             }
-            // At startup this removes files created more than two days ago, which is a shorter
-            // window than the seven days kept at a day change.
+            // At startup this removes files created more than seven days ago, the window kept at a
+            // day change.
             CleanDirectory(sDir);
             mThread = new System.Threading.Thread(new System.Threading.ThreadStart(BackgroundLoop));
             // A background thread does not keep the process alive, so what is still buffered is
@@ -135,7 +135,7 @@ namespace SelbeRia
             try
             {
                 string[] files = System.IO.Directory.GetFiles(dirPath);
-                DateTime limit = DateTime.Now.AddDays(-2);
+                DateTime limit = DateTime.Now.AddDays(-7);
                 foreach (string file in files)
                 {
                     System.IO.FileInfo fi = new System.IO.FileInfo(file);
