@@ -17,6 +17,12 @@ namespace ServiceLauncher.Tests
     public sealed class AgentFolder : IDisposable
     {
         public static readonly string StubsDir = Metadata("StubsDir");
+        /// <summary>The log source and closing entry of each collector that logs its end outside debug mode.</summary>
+        public static readonly (string Source, string Text)[] CollectorEnds =
+        {
+            ("AutorunsCollector", "~ThreadCollection finished"), ("InventoryCollector", "~Finished"), ("EventLogCollector", "~Event log collection complete"),
+            ("FileAnalysisCollector", "~Completed File Hash Analysis"), ("ThorAnalysisCollector", "~**********Ending ThorAnalysisCollector***********")
+        };
         public string Dir { get; }
         public string PoliciesFile { get; }
         public string FilesDir { get; }

@@ -261,11 +261,7 @@ namespace ServiceLauncher.Tests
         [Fact]
         public void ServiceRunStartsEveryCollectionThroughTheScheduler()
         {
-            (string Source, string Text)[] ends =
-            {
-                ("AutorunsCollector", "~ThreadCollection finished"), ("InventoryCollector", "~Finished"), ("EventLogCollector", "~Event log collection complete"),
-                ("FileAnalysisCollector", "~Completed File Hash Analysis"), ("ThorAnalysisCollector", "Ending ThorAnalysisCollector")
-            };
+            (string Source, string Text)[] ends = AgentFolder.CollectorEnds;
             int[] before = ends.Select(x => LogLines(x.Source, x.Text)).ToArray();
             int received = agent.Received().Count;
 

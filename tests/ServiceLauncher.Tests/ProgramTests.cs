@@ -70,11 +70,7 @@ namespace ServiceLauncher.Tests
         {
             using (AgentFolder agent = new AgentFolder(extraSettings: new Dictionary<string, string> { { "DeviceGuid", "" } }))
             {
-                (string Source, string Text)[] ends =
-                {
-                    ("AutorunsCollector", "~ThreadCollection finished"), ("InventoryCollector", "~Finished"), ("EventLogCollector", "~Event log collection complete"),
-                    ("FileAnalysisCollector", "~Completed File Hash Analysis"), ("ThorAnalysisCollector", "~**********Ending ThorAnalysisCollector***********")
-                };
+                (string Source, string Text)[] ends = AgentFolder.CollectorEnds;
                 using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(agent.Dir, "ServiceLauncher")) { WorkingDirectory = agent.Dir, RedirectStandardOutput = true, UseShellExecute = false }))
                 {
                     process.BeginOutputReadLine();
