@@ -25,27 +25,27 @@ namespace ServiceLauncher
 
         class CommandArgument
         {
-            string _p_type;
-            string _p_options;
+            string _key;
+            string _value;
 
             public string GetKey()
             {
-                return _p_type;
+                return _key;
             }
 
             public void SetKey(string s)
             {
-                _p_type = s;
+                _key = s;
             }
 
             public string GetValue()
             {
-                return _p_options;
+                return _value;
             }
 
             public void SetValue(string s)
             {
-                _p_options = s;
+                _value = s;
             }
         }
 
@@ -182,30 +182,30 @@ namespace ServiceLauncher
                         // Only the text between the first and second '=' is kept as the value; for
                         // "k=a=b" the value is "a". A key with no '=' gets a null value.
                         string[] param = x.Split("=".ToCharArray());
-                        CommandArgument run = new CommandArgument();
-                        run.SetKey(param[0].Trim().ToLower());
-                        run.SetValue(param.Length > 1 ? param[1].Trim().ToLower() : null);
-                        return run;
+                        CommandArgument argument = new CommandArgument();
+                        argument.SetKey(param[0].Trim().ToLower());
+                        argument.SetValue(param.Length > 1 ? param[1].Trim().ToLower() : null);
+                        return argument;
                     }
                     else
                     {
-                        CommandArgument run = new CommandArgument();
-                        run.SetKey(x.ToLower());
-                        run.SetValue(null);
-                        return run;
+                        CommandArgument argument = new CommandArgument();
+                        argument.SetKey(x.ToLower());
+                        argument.SetValue(null);
+                        return argument;
                     }
                 })
                 .ToDictionary(x => x.GetKey(), x => x);
 
             int sessionID = Process.GetCurrentProcess().SessionId;
-            bool contained = options.ContainsKey("service-install");
-            bool containedService = options.ContainsKey("service-start");
-            bool containedServiceManual = options.ContainsKey("service-uninstall");
+            bool hasServiceInstall = options.ContainsKey("service-install");
+            bool hasServiceStart = options.ContainsKey("service-start");
+            bool hasServiceUninstall = options.ContainsKey("service-uninstall");
             // Session 0 is the non-interactive session Windows services run in, so a process in
             // session 0 with no option is treated as started by the service manager. Any
             // interactive session, or any of the three service options, takes the console path
             // instead.
-            if (sessionID > 0 || contained || containedService || containedServiceManual)
+            if (sessionID > 0 || hasServiceInstall || hasServiceStart || hasServiceUninstall)
             {
                 if (options.ContainsKey("service-start"))
                 {
