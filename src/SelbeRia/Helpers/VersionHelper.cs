@@ -12,9 +12,7 @@ namespace SelbeRia.Helpers
         /// </summary>
         public static bool IsOK(string vOriginal, string vExpected)
         {
-            string va = vOriginal;
-            string vb = vExpected;
-            return CompareVersions(va, vb) >= 0;
+            return CompareVersions(vOriginal, vExpected) >= 0;
         }
 
         /// <summary>
@@ -27,30 +25,30 @@ namespace SelbeRia.Helpers
             try
             {
                 // RemoveEmptyEntries makes "1..2" read as "1.2".
-                List<string> list = va.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-                List<string> list2 = vb.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-                while (list2.Count < list.Count)
+                List<string> partsA = va.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                List<string> partsB = vb.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                while (partsB.Count < partsA.Count)
                 {
-                    list2.Add("0");
+                    partsB.Add("0");
                 }
-                while (list.Count < list2.Count)
+                while (partsA.Count < partsB.Count)
                 {
-                    list.Add("0");
+                    partsA.Add("0");
                 }
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < partsA.Count; i++)
                 {
                     // The first part that is not an integer stops the comparison and leaves the
                     // result at whatever it was, so "1.x" against "1.5" gives 0.
-                    if (!int.TryParse(list[i], out int num) || !int.TryParse(list2[i], out int num2))
+                    if (!int.TryParse(partsA[i], out int partA) || !int.TryParse(partsB[i], out int partB))
                     {
                         break;
                     }
-                    if (num > num2)
+                    if (partA > partB)
                     {
                         result = 1;
                         break;
                     }
-                    if (num < num2)
+                    if (partA < partB)
                     {
                         result = -1;
                         break;
