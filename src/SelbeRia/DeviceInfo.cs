@@ -37,22 +37,22 @@ namespace SelbeRia
         public string GetData()
         {
             AVLog.Log(LogSource.DeviceInfoCollector, "Getting basic device info...", true);
-            JObject obj2 = new JObject();
+            JObject deviceJson = new JObject();
             try
             {
-                obj2.Add("hostname", (JToken)(DeviceInfo.data?.Hostname ?? "Unknown"));
-                obj2.Add("IP", (JToken)(DeviceInfo.data?.IP ?? "Unknown"));
+                deviceJson.Add("hostname", DeviceInfo.data?.Hostname ?? "Unknown");
+                deviceJson.Add("IP", DeviceInfo.data?.IP ?? "Unknown");
                 // Unlike the string fields, MACList has no "Unknown" fallback, so it is written as
                 // JSON null when no data has been set.
-                obj2.Add("MACList", (DeviceInfo.data == null) ? null : DeviceInfo.data.MACList);
-                obj2.Add("MACAddress", (JToken)(DeviceInfo.data?.MACAddress ?? "Unknown"));
-                obj2.Add("os", (JToken)(DeviceInfo.data?.OS ?? "Unknown"));
-                obj2.Add("username", (JToken)(DeviceInfo.data?.UserName ?? "Unknown"));
-                obj2.Add("externalIp", (JToken)(DeviceInfo.data?.ExternalIp ?? "Unknown"));
+                deviceJson.Add("MACList", (DeviceInfo.data == null) ? null : DeviceInfo.data.MACList);
+                deviceJson.Add("MACAddress", DeviceInfo.data?.MACAddress ?? "Unknown");
+                deviceJson.Add("os", DeviceInfo.data?.OS ?? "Unknown");
+                deviceJson.Add("username", DeviceInfo.data?.UserName ?? "Unknown");
+                deviceJson.Add("externalIp", DeviceInfo.data?.ExternalIp ?? "Unknown");
                 // deviceId and agentVersion are read fresh on every call rather than taken from
                 // the stored data.
-                obj2.Add("deviceId", (JToken)SettingsProvider.GetInstance().GetDeviceGuid());
-                obj2.Add("agentVersion", (JToken)this.GetAgentVersion());
+                deviceJson.Add("deviceId", SettingsProvider.GetInstance().GetDeviceGuid());
+                deviceJson.Add("agentVersion", this.GetAgentVersion());
                 JArray arrPorts = new JArray();
                 if (((DeviceInfo.data != null) && (DeviceInfo.data.Ports != null)) && (DeviceInfo.data.Ports.Count > 0))
                 {
@@ -61,10 +61,10 @@ namespace SelbeRia
                         arrPorts.Add(port);
                     }
                 }
-                // Add keeps this same array in obj2, so it is not cleared afterwards.
-                obj2.Add("ports", arrPorts);
+                // Add keeps this same array in deviceJson, so it is not cleared afterwards.
+                deviceJson.Add("ports", arrPorts);
                 arrPorts = null;
-                AVLog.Log(LogSource.DeviceInfoCollector, "Device Info Collected:" + obj2.ToString(Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonConverter[0]) + "\n", true);
+                AVLog.Log(LogSource.DeviceInfoCollector, "Device Info Collected:" + deviceJson.ToString(Newtonsoft.Json.Formatting.None) + "\n", true);
             }
             catch (Exception exception)
             {
@@ -72,33 +72,33 @@ namespace SelbeRia
                 Logger.ErrorLogger.Log(exception.Message, false);
                 Logger.ErrorLogger.Log(exception.StackTrace, false);
             }
-            return obj2.ToString();
+            return deviceJson.ToString();
         }
 
         private string GetAgentVersion()
         {
-            string str = null;
+            string version = null;
             try
             {
                 string path = Path.Combine(PathProvider.AppPaths.GetAgentPath(), "Version.info");
-                string str3 = null;
+                string fileText = null;
                 try
                 {
                     // A missing or unreadable Version.info is swallowed here so the fallback below
                     // applies instead of an exception.
-                    str3 = System.IO.File.ReadAllText(path);
+                    fileText = System.IO.File.ReadAllText(path);
                 }
                 catch
                 {
                 }
-                if (!string.IsNullOrWhiteSpace(str3))
+                if (!string.IsNullOrWhiteSpace(fileText))
                 {
-                    str = str3.Trim().ToLower();
+                    version = fileText.Trim().ToLower();
                 }
                 else
                 {
                     // Placeholder version sent when the file is empty, whitespace or unreadable.
-                    str = "9.9.9";
+                    version = "9.9.9";
                 }
             }
             catch (Exception exception)
@@ -107,7 +107,7 @@ namespace SelbeRia
                 Logger.ErrorLogger.Log(exception.Message, false);
                 Logger.ErrorLogger.Log(exception.StackTrace, false);
             }
-            return str;
+            return version;
         }
 
         /// <summary>
