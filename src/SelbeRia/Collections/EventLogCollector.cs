@@ -96,63 +96,62 @@ namespace SelbeRia.Collections
                     // items are not processed.
                     try
                     {
-                        JObject val = item as JObject;
+                        JObject channelConfig = item as JObject;
                         // Items that are not JSON objects are passed over without logging.
-                        if (val != null)
+                        if (channelConfig != null)
                         {
-                            JObject val2 = val;
-                            string text = JObjectExtensions.GetStringProperty(val2, "id");
-                            AVLog.Log(LogSource.EventLogCollector, "id is " + text + "\"", true);
-                            JObject val3 = JObjectExtensions.GetObjectProperty(val2, "EventLog");
+                            string id = JObjectExtensions.GetStringProperty(channelConfig, "id");
+                            AVLog.Log(LogSource.EventLogCollector, "id is " + id + "\"", true);
+                            JObject eventLogConfig = JObjectExtensions.GetObjectProperty(channelConfig, "EventLog");
                             // A channel list is required. The whole "EventLog" object is handed to
                             // the logger unchanged as "OutputJSON".
-                            if (val3 != null && val3["Channel"] != null && val3["Channel"].Type == JTokenType.Array)
+                            if (eventLogConfig != null && eventLogConfig["Channel"] != null && eventLogConfig["Channel"].Type == JTokenType.Array)
                             {
-                                string text2 = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "DORDETOEventLogger.exe");
-                                string text3 = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\eventlog.json");
-                                string text4 = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\eventlog.log");
-                                string text5 = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\output.txt");
-                                AVLog.Log(LogSource.EventLogCollector, "loggerPath: " + text2, true);
-                                AVLog.Log(LogSource.EventLogCollector, "configPath: " + text3, true);
-                                ProcessStartInfo processStartInfo = new ProcessStartInfo(text2);
+                                string loggerPath = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "DORDETOEventLogger.exe");
+                                string configPath = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\eventlog.json");
+                                string logPath = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\eventlog.log");
+                                string flagsPath = Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDir(), "EventLogTemp\\output.txt");
+                                AVLog.Log(LogSource.EventLogCollector, "loggerPath: " + loggerPath, true);
+                                AVLog.Log(LogSource.EventLogCollector, "configPath: " + configPath, true);
+                                ProcessStartInfo processStartInfo = new ProcessStartInfo(loggerPath);
                                 // The config, log and flags files share fixed names across items.
                                 // They are removed first, so what is read after the run comes only
                                 // from this item's run.
-                                if (File.Exists(text3))
+                                if (File.Exists(configPath))
                                 {
-                                    File.Delete(text3);
+                                    File.Delete(configPath);
                                 }
-                                if (File.Exists(text4))
+                                if (File.Exists(logPath))
                                 {
-                                    File.Delete(text4);
+                                    File.Delete(logPath);
                                 }
-                                if (File.Exists(text5))
+                                if (File.Exists(flagsPath))
                                 {
-                                    File.Delete(text5);
+                                    File.Delete(flagsPath);
                                 }
-                                AVLog.Log(LogSource.EventLogCollector, "logPath: " + text4, true);
-                                JObject val4 = new JObject();
-                                val4.Add("Locale", "zh-CN");
-                                val4.Add("OutputPath", text4);
-                                val4.Add("AgentGUID", deviceGuid);
-                                val4.Add("Flags", text5);
-                                val4.Add("Debug", true);
-                                val4.Add("OutputJSON", val3);
+                                AVLog.Log(LogSource.EventLogCollector, "logPath: " + logPath, true);
+                                JObject config = new JObject();
+                                config.Add("Locale", "zh-CN");
+                                config.Add("OutputPath", logPath);
+                                config.Add("AgentGUID", deviceGuid);
+                                config.Add("Flags", flagsPath);
+                                config.Add("Debug", true);
+                                config.Add("OutputJSON", eventLogConfig);
                                 // The config file must be written before the process starts,
                                 // because its path is the logger's only argument.
-                                File.WriteAllText(text3, val4.ToString(Formatting.None));
+                                File.WriteAllText(configPath, config.ToString(Formatting.None));
                                 AVLog.Log(LogSource.EventLogCollector, "Config file created, starting program...", true);
                                 AVLog.Log(LogSource.EventLogCollector, "#################### DORDETOEventLogger Start ####################", true);
                                 // The path is quoted so spaces in the program directory do not
                                 // split it into several arguments.
-                                processStartInfo.Arguments = "\"" + text3 + "\"";
+                                processStartInfo.Arguments = "\"" + configPath + "\"";
                                 // UseShellExecute must be false for CreateNoWindow to take effect
                                 // on a console program.
                                 processStartInfo.UseShellExecute = false;
                                 processStartInfo.CreateNoWindow = true;
                                 // Directory permissions are set right before launch, once both the
                                 // tool and its config file exist.
-                                FileAccessHelper.ExternalTool.SetDirectorySecurity(text2, text3);
+                                FileAccessHelper.ExternalTool.SetDirectorySecurity(loggerPath, configPath);
                                 Process process = Process.Start(processStartInfo);
                                 // The wait makes channels run one at a time. That matters because
                                 // every item reuses the same three file paths. It also means a
@@ -162,16 +161,16 @@ namespace SelbeRia.Collections
                                 AVLog.Log(LogSource.EventLogCollector, "#################### DORDETOEventLogger End ####################", false);
                                 // The flags file is only logged when the logger created it. A
                                 // missing file is not treated as an error.
-                                if (File.Exists(text5))
+                                if (File.Exists(flagsPath))
                                 {
-                                    string text6 = File.ReadAllText(text5);
+                                    string flags = File.ReadAllText(flagsPath);
                                     AVLog.Log(LogSource.EventLogCollector, "Event log processing done, flags is : ", true);
-                                    AVLog.Log(LogSource.EventLogCollector, "    " + text6, true);
+                                    AVLog.Log(LogSource.EventLogCollector, "    " + flags, true);
                                 }
                             }
                             else
                             {
-                                throw new Exception("No channel config for event log, id: " + text + "\"");
+                                throw new Exception("No channel config for event log, id: " + id + "\"");
                             }
                         }
                     }
@@ -188,11 +187,11 @@ namespace SelbeRia.Collections
                     enabledConfigEvtList = null;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 AVLog.Log(LogSource.EventLogCollector, "Caught exception while collecting", false);
-                AVLog.Log(LogSource.EventLogCollector, ex2.Message ?? "", false);
-                AVLog.Log(LogSource.EventLogCollector, ex2.StackTrace ?? "", false);
+                AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "", false);
+                AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
             }
             finally
             {
@@ -211,8 +210,8 @@ namespace SelbeRia.Collections
             try
             {
                 AVLog.Log(LogSource.EventLogCollector, "Requesting for server configs...", true);
-                APIClient aPIClient = new APIClient(SettingsProvider.GetInstance().GetSetting("APIURL"));
-                JObject val = new JObject
+                APIClient apiClient = new APIClient(SettingsProvider.GetInstance().GetSetting("APIURL"));
+                JObject request = new JObject
                 {
                     { "apimethod", "AUTH_GetClientEvtList" },
                     { "bundleid", device_guid },
@@ -220,7 +219,7 @@ namespace SelbeRia.Collections
                     { "enabledOnly", "1" },
                     { "ostype", "Windows" }
                 };
-                ApiResult apiResult = aPIClient.Call(val);
+                ApiResult apiResult = apiClient.Call(request);
                 if (apiResult.Success && !string.IsNullOrWhiteSpace(apiResult.Result))
                 {
                     try
@@ -253,7 +252,7 @@ namespace SelbeRia.Collections
             int result;
             try
             {
-                JArray val = new JArray();
+                JArray eventList = new JArray();
                 foreach (EventRecord evtRecord in evtRecordList)
                 {
                     if (evtRecord != null)
@@ -261,13 +260,13 @@ namespace SelbeRia.Collections
                         // Each record's XML is turned into JSON, and only the "Event" element is
                         // kept. Null entries are skipped.
                         XDocument item = XDocument.Parse(evtRecord.ToXml());
-                        val.Add(((JObject)JsonConvert.DeserializeObject(JsonConvert.SerializeXNode(item)))["Event"]);
+                        eventList.Add(((JObject)JsonConvert.DeserializeObject(JsonConvert.SerializeXNode(item)))["Event"]);
                     }
                 }
-                JObject val2 = new JObject
+                JObject request = new JObject
                 {
                     { "apimethod", "AUTH_UploadEvtData" },
-                    { "EventLogList", val },
+                    { "EventLogList", eventList },
                     { "EvtConf", tasks },
                     { "ostype", "Windows" }
                 };
@@ -282,7 +281,7 @@ namespace SelbeRia.Collections
                             Directory.Delete(Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDataDir(), "EventLogData"), true);
                         }
                         Directory.CreateDirectory(Path.Combine(PathProvider.AppPaths.GetDORDETOProgramDataDir(), "EventLogData"));
-                        string contents = JsonConvert.SerializeObject(val2, Formatting.None, new JsonSerializerSettings
+                        string contents = JsonConvert.SerializeObject(request, Formatting.None, new JsonSerializerSettings
                         {
                             ReferenceLoopHandling = ReferenceLoopHandling.Ignore
                         });
@@ -295,7 +294,7 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
                     }
                 }
-                ApiResult apiResult = new APIClient(SettingsProvider.GetInstance().GetSetting("APIURL")).Call(val2);
+                ApiResult apiResult = new APIClient(SettingsProvider.GetInstance().GetSetting("APIURL")).Call(request);
                 if (!apiResult.Success)
                 {
                     result = -1;
@@ -309,16 +308,16 @@ namespace SelbeRia.Collections
                     // example, 5 records log 4, and an empty list logs -1.
                     AVLog.Log(LogSource.EventLogCollector, string.Format("Uploading complete, LastRecordID is {0}", evtRecordList.Count - 1), false);
                 }
-                val.Clear();
+                eventList.Clear();
                 evtRecordList.Clear();
                 evtRecordList = null;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 result = -1;
                 AVLog.Log(LogSource.EventLogCollector, "Caught exception while reporting evt data", false);
-                AVLog.Log(LogSource.EventLogCollector, ex2.Message ?? "", false);
-                AVLog.Log(LogSource.EventLogCollector, ex2.StackTrace ?? "", false);
+                AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "", false);
+                AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
             }
             return result;
         }
@@ -329,24 +328,24 @@ namespace SelbeRia.Collections
         /// </summary>
         private string GetEvtLastUpdatedTimeString(string channel)
         {
-            string text = "LastWriteTime;timediff(";
+            string prefix = "LastWriteTime;timediff(";
             DateTime now = DateTime.Now;
             now = now.AddMilliseconds(-1 * newlyCreatedTimeOffset);
-            string text2 = text + DateTimeExt.ToJSONTime(now.ToUniversalTime()) + ")";
+            string filter = prefix + DateTimeExt.ToJSONTime(now.ToUniversalTime()) + ")";
             try
             {
                 if (File.Exists(evtLastUpdatedFile))
                 {
                     // A file whose content is not a JSON object ends up in the catch below, and
                     // the default filter is returned.
-                    JToken val = (JsonConvert.DeserializeObject(File.ReadAllText(evtLastUpdatedFile)) as JObject)[channel];
-                    if (val != null)
+                    JToken channelEntry = (JsonConvert.DeserializeObject(File.ReadAllText(evtLastUpdatedFile)) as JObject)[channel];
+                    if (channelEntry != null)
                     {
-                        JToken val2 = val["LastProcessedTime"];
-                        if (val2 != null)
+                        JToken lastProcessedTime = channelEntry["LastProcessedTime"];
+                        if (lastProcessedTime != null)
                         {
-                            now = (DateTime)val2;
-                            text2 = "LastWriteTime;timediff(" + DateTimeExt.ToJSONTime(now.ToUniversalTime()) + ")";
+                            now = (DateTime)lastProcessedTime;
+                            filter = "LastWriteTime;timediff(" + DateTimeExt.ToJSONTime(now.ToUniversalTime()) + ")";
                         }
                     }
                 }
@@ -357,7 +356,7 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "", false);
                 AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
             }
-            return text2;
+            return filter;
         }
 
         /// <summary>
@@ -368,42 +367,42 @@ namespace SelbeRia.Collections
         {
             try
             {
-                string text = DateTimeExt.ToJSONTime(DateTime.Now.ToUniversalTime());
+                string now = DateTimeExt.ToJSONTime(DateTime.Now.ToUniversalTime());
                 if (!File.Exists(evtLastUpdatedFile))
                 {
                     Directory.CreateDirectory(PathProvider.AppPaths.GetDORDETOProgramDataDir());
-                    JObject val = new JObject
+                    JObject entry = new JObject
                     {
-                        { "LastProcessedTime", text }
+                        { "LastProcessedTime", now }
                     };
-                    JObject val2 = new JObject
+                    JObject newTimes = new JObject
                     {
-                        { channel, val }
+                        { channel, entry }
                     };
-                    File.WriteAllText(evtLastUpdatedFile, val2.ToString());
+                    File.WriteAllText(evtLastUpdatedFile, newTimes.ToString());
                     return;
                 }
-                JObject val3 = JsonConvert.DeserializeObject(File.ReadAllText(evtLastUpdatedFile)) as JObject;
-                JToken val4 = val3[channel];
+                JObject times = JsonConvert.DeserializeObject(File.ReadAllText(evtLastUpdatedFile)) as JObject;
+                JToken channelEntry = times[channel];
                 // A channel entry that exists but has no LastProcessedTime is left as it is and is
                 // not filled in.
-                if (val4 != null)
+                if (channelEntry != null)
                 {
-                    JToken val5 = val4["LastProcessedTime"];
-                    if (val5 != null)
+                    JToken lastProcessedTime = channelEntry["LastProcessedTime"];
+                    if (lastProcessedTime != null)
                     {
-                        val5.Replace(text);
+                        lastProcessedTime.Replace(now);
                     }
                 }
                 else
                 {
-                    JObject val6 = new JObject
+                    JObject entry = new JObject
                     {
-                        { "LastProcessedTime", text }
+                        { "LastProcessedTime", now }
                     };
-                    val3.Add(channel, val6);
+                    times.Add(channel, entry);
                 }
-                File.WriteAllText(evtLastUpdatedFile, val3.ToString());
+                File.WriteAllText(evtLastUpdatedFile, times.ToString());
             }
             catch (Exception ex)
             {
@@ -420,64 +419,64 @@ namespace SelbeRia.Collections
         /// </summary>
         private string BuildJsonQueryString(JObject jsonQuery, string suffix = "")
         {
-            string text = "";
-            int num = 1;
+            string query = "";
+            int termNumber = 1;
             try
             {
                 foreach (KeyValuePair<string, JToken> item in jsonQuery)
                 {
                     if (item.Key != "EventLog")
                     {
-                        // num counts the keys already written, so the separator goes only between
-                        // terms.
-                        if (num != 1)
+                        // termNumber counts the keys already written, so the separator goes only
+                        // between terms.
+                        if (termNumber != 1)
                         {
-                            text += " and ";
+                            query += " and ";
                         }
                         if (item.Value.Type.ToString() != "Object")
                         {
-                            text = text + item.Key + "=";
+                            query = query + item.Key + "=";
                             if (item.Key == "xmlns")
                             {
                                 // The suffix is only inserted for the "xmlns" key, wrapped in
                                 // single quotes.
-                                text += ((suffix != null) ? ("'" + suffix + "'") : "");
+                                query += ((suffix != null) ? ("'" + suffix + "'") : "");
                             }
                         }
                         if (item.Value is JObject)
                         {
                             // A nested object is built recursively without its key, and without
                             // the suffix.
-                            text += BuildJsonQueryString(item.Value as JObject);
+                            query += BuildJsonQueryString(item.Value as JObject);
                         }
                         else if (item.Value.Type.ToString() == "Array")
                         {
-                            text += "(";
+                            query += "(";
                             // The array is split on commas in its compact JSON text. String
                             // elements keep their double quotes, and a comma inside a string would
                             // split that element.
-                            string[] array = item.Value.ToString(Formatting.None).Replace("[", "").Replace("]", "")
+                            string[] elements = item.Value.ToString(Formatting.None).Replace("[", "").Replace("]", "")
                                 .Split(',');
-                            for (int i = 0; i < array.Length; i++)
+                            for (int i = 0; i < elements.Length; i++)
                             {
-                                text = text + item.Key + "=" + array[i];
-                                if (i < array.Length - 1)
+                                query = query + item.Key + "=" + elements[i];
+                                if (i < elements.Length - 1)
                                 {
-                                    text += " or ";
+                                    query += " or ";
                                 }
                             }
-                            text += ")";
+                            query += ")";
                         }
                         else
                         {
-                            text = text + "'" + item.Value.ToString();
+                            query = query + "'" + item.Value.ToString();
                         }
                         // A nested object's terms are closed already.
                         if (item.Value.Type.ToString() != "Array" && !(item.Value is JObject))
                         {
-                            text += "'";
+                            query += "'";
                         }
-                        num++;
+                        termNumber++;
                     }
                 }
             }
@@ -487,7 +486,7 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "", false);
                 AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
             }
-            return text;
+            return query;
         }
     }
 }
