@@ -30,7 +30,7 @@ namespace SelbeRia.Helpers
         /// Maps a file path to its computed SHA-256 so each path is hashed at most once per
         /// process; entries are never removed.
         /// </summary>
-        private static Dictionary<string, string> InADictil = new Dictionary<string, string>();
+        private static Dictionary<string, string> fileHashes = new Dictionary<string, string>();
         /// <summary>
         /// Filled once when the class is first touched; if the cache file holds JSON that is not an
         /// object, this ends up null and the cache lookup is skipped.
@@ -100,7 +100,7 @@ namespace SelbeRia.Helpers
                 // -c asks the tool for CSV output and -nobanner keeps its header text out of the
                 // captured lines.
                 string arguments = "\"" + (filepath ?? "").Replace("\"", "") + "\" /accepteula -c -nobanner";
-                ps.Arguments = arguments ?? "";
+                ps.Arguments = arguments;
                 ps.UseShellExecute = false;
                 ps.CreateNoWindow = true;
                 ps.RedirectStandardOutput = true;
@@ -138,13 +138,13 @@ namespace SelbeRia.Helpers
 
         private static JObject ConvertSigcheckResultToJObjArray(string filepath)
         {
-            JObject resulty = null;
+            JObject result = null;
             try
             {
                 AVLog.Log(LogSource.SigCheck, "ConvertSigcheckResultToJObjArray:" + filepath + ", Start...", true);
 
                 List<string> liresult = GetResultFromSigCheck(filepath);
-                resulty = new JObject
+                result = new JObject
                 {
                     {"DateTime", DateTime.Now}
                 };
@@ -162,7 +162,7 @@ namespace SelbeRia.Helpers
                     {
                         // Leftover quotes at the ends of the first and last values are removed
                         // here.
-                        resulty.Add(arrHead[i], arrResult[i].Replace("\"", ""));
+                        result.Add(arrHead[i], arrResult[i].Replace("\"", ""));
                     }
                 }
 
@@ -176,10 +176,10 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, "Error_ConvertSigcheckResultToJObjArray.", false);
                 AVLog.Log(LogSource.SigCheck, e.Message ?? "", false);
                 AVLog.Log(LogSource.SigCheck, e.StackTrace ?? "", false);
-                resulty = null;
+                result = null;
             }
 
-            return resulty;
+            return result;
         }
 
         public static JObject GetSigcheckResultFromCache(string filePath)
@@ -193,22 +193,21 @@ namespace SelbeRia.Helpers
                 {
                     // TryGetValue leaves the hash null for an unseen path, which sends it to the
                     // hashing branch below.
-                    InADictil.TryGetValue(filePath, out fileSHA256);
+                    fileHashes.TryGetValue(filePath, out fileSHA256);
                     if (string.IsNullOrEmpty(fileSHA256))
                     {
                         // ComputeSha256 returns null if the file cannot be read.
                         fileSHA256 = FileHasher.ComputeSha256(filePath);
-                        InADictil[filePath] = fileSHA256;
+                        fileHashes[filePath] = fileSHA256;
                     }
                     // The hash is used directly as the cache key; without a hash the file is
                     // checked without the cache.
-                    var t = fileSHA256 == null ? null : jSigcheckResultCache[fileSHA256];
+                    var cached = fileSHA256 == null ? null : jSigcheckResultCache[fileSHA256];
 
-                    if (t != null && t is JObject)
+                    if (cached != null && cached is JObject)
                     {
-                        result = t as JObject;
+                        result = cached as JObject;
                     }
-                    t = null;
 
                 }
 
