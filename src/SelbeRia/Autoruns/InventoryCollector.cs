@@ -189,15 +189,15 @@ namespace SelbeRia.Autoruns
                         // and the remaining inventory types.
                         try
                         {
-                            JObject Set2 = Result as JObject;
-                            if (Set2 != null)
+                            JObject Rule = Result as JObject;
+                            if (Rule != null)
                             {
-                                JObject PolicySettings = JObjectExtensions.GetObjectProperty(Set2, "policy");
-                                string Policy = PolicySettings == null ? null : JObjectExtensions.GetStringProperty(PolicySettings, "period");
+                                JObject PolicySettings = JObjectExtensions.GetObjectProperty(Rule, "policy");
+                                string Period = PolicySettings == null ? null : JObjectExtensions.GetStringProperty(PolicySettings, "period");
                                 // Every inventory type sets the same Inventory interval, so the
-                                // last rule processed for the last type decides it. Policy is null
+                                // last rule processed for the last type decides it. Period is null
                                 // when the rule has no "policy" object or no "period".
-                                Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.Inventory, Policy);
+                                Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.Inventory, Period);
 
                                 // Old settings, results and log files are deleted before each run.
                                 // Without this, a stale results file from an earlier run could be
@@ -301,11 +301,11 @@ namespace SelbeRia.Autoruns
                                 request = null;
                             }
                         }
-                        catch (Exception Exception)
+                        catch (Exception ex)
                         {
                             AVLog.Log(LogSource.InventoryCollector, "Error during parsing and collection Policy", false);
-                            AVLog.Log(LogSource.InventoryCollector, Exception.Message ?? "", false);
-                            AVLog.Log(LogSource.InventoryCollector, Exception.StackTrace ?? "", false);
+                            AVLog.Log(LogSource.InventoryCollector, ex.Message ?? "", false);
+                            AVLog.Log(LogSource.InventoryCollector, ex.StackTrace ?? "", false);
                         }
                     }
                     ResultResponse?.Clear();
@@ -314,11 +314,11 @@ namespace SelbeRia.Autoruns
                     Data = null;
                 }
             }
-            catch (Exception Exception2)
+            catch (Exception ex)
             {
                 AVLog.Log(LogSource.InventoryCollector, "Unknown Error", false);
-                AVLog.Log(LogSource.InventoryCollector, Exception2.Message ?? "", false);
-                AVLog.Log(LogSource.InventoryCollector, Exception2.StackTrace ?? "", false);
+                AVLog.Log(LogSource.InventoryCollector, ex.Message ?? "", false);
+                AVLog.Log(LogSource.InventoryCollector, ex.StackTrace ?? "", false);
 
             }
             finally
