@@ -57,30 +57,30 @@ namespace SelbeRia.Autoruns
                 json.Add("TPE_MODE", "TPE_LIVE");
                 json.Add("DORDETO_NS", "DORDETO");
 
-                JArray jpol = null;
+                JArray policies = null;
                 var result = new APIClient(cdomain).Call(json);
                 if (result.Success && !string.IsNullOrWhiteSpace(result.Result))
                 {
-                    // A body that is not a JSON array leaves jpol null, and the check below then
-                    // ends the run.
-                    try { jpol = JArray.Parse(result.Result); } catch { }
+                    // A body that is not a JSON array leaves policies null, and the check below
+                    // then ends the run.
+                    try { policies = JArray.Parse(result.Result); } catch { }
                 }
 
-                if (jpol == null || jpol.Count == 0)
+                if (policies == null || policies.Count == 0)
                 {
                     AVLog.Log(LogSource.AutorunsCollector, "No Autoruns get policy... exiting collector", false);
                     return;
                 }
-                AVLog.Log(LogSource.AutorunsCollector, $"Got {jpol.Count} policy/policies", false);
+                AVLog.Log(LogSource.AutorunsCollector, $"Got {policies.Count} policy/policies", false);
 
-                foreach (var pol in jpol)
+                foreach (var policyToken in policies)
                 {
                     try
                     {
-                        var jpol1 = pol as JObject;
-                        if (jpol1 == null || jpol1 == null) continue;
+                        var policy = policyToken as JObject;
+                        if (policy == null) continue;
 
-                        var polSettings = JObjectExtensions.GetObjectProperty(jpol1, "SETTINGS");
+                        var polSettings = JObjectExtensions.GetObjectProperty(policy, "SETTINGS");
                         // This runs once for every policy, so when several policies are returned,
                         // the last one decides the interval. A missing SETTINGS object passes null
                         // to the scheduler.
@@ -226,7 +226,7 @@ namespace SelbeRia.Autoruns
                         proc.Dispose();
                         proc = null;
                         requestJson = null;
-                        jpol1 = null;
+                        policy = null;
                     }
                     catch (System.Exception e)
                     {
@@ -238,10 +238,10 @@ namespace SelbeRia.Autoruns
                     }
                 }
 
-                if(jpol != null)
+                if(policies != null)
                 {
-                    jpol.Clear();
-                    jpol = null;
+                    policies.Clear();
+                    policies = null;
                 }
                 result = null;
                 json = null;
