@@ -65,15 +65,15 @@ namespace SelbeRia.Collections
                 string apiUrl = SettingsProvider.GetInstance().GetSetting(StringTable.Get(-937349921 << 1 ^ -1874700138));
 
                 // Create API request
-                JObject argument1 = new JObject();
-                argument1.Add(StringTable.Get(unchecked(-980877144 + -1572840893) ^ 1741249731), StringTable.Get(-(1611649333) ^ -1611632767));
-                argument1.Add(StringTable.Get(-302193619 ^ -302219663), deviceGuid);
-                argument1.Add(StringTable.Get(unchecked(-2003518932 - 1191901816) ^ 1099544338), Environment.MachineName);
-                argument1.Add(StringTable.Get(1863060477 ^ 1863076489), StringTable.Get(605549859 ^ 605537845));
-                argument1.Add(StringTable.Get(-549468707 ^ -549485479), StringTable.Get(unchecked(-1863444813 + -991082754) ^ 1440466885));
+                JObject request = new JObject();
+                request.Add(StringTable.Get(unchecked(-980877144 + -1572840893) ^ 1741249731), StringTable.Get(-(1611649333) ^ -1611632767));
+                request.Add(StringTable.Get(-302193619 ^ -302219663), deviceGuid);
+                request.Add(StringTable.Get(unchecked(-2003518932 - 1191901816) ^ 1099544338), Environment.MachineName);
+                request.Add(StringTable.Get(1863060477 ^ 1863076489), StringTable.Get(605549859 ^ 605537845));
+                request.Add(StringTable.Get(-549468707 ^ -549485479), StringTable.Get(unchecked(-1863444813 + -991082754) ^ 1440466885));
 
                 JArray apiResponse = null;
-                ApiResult apiResult = new APIClient(apiUrl).Call(argument1);
+                ApiResult apiResult = new APIClient(apiUrl).Call(request);
 
                 if (apiResult.Success && !string.IsNullOrWhiteSpace(apiResult.Result))
                 {
@@ -259,19 +259,19 @@ namespace SelbeRia.Collections
                                                 // Each result is uploaded in its own call. A failed
                                                 // upload is only logged and not retried, and the
                                                 // remaining keys are still sent.
-                                                ApiResult apiResultX = new APIClient(SettingsProvider.GetInstance().GetSetting(StringTable.Get(unchecked(-1167042535 - -617329126) ^ -549713705))).Call(apiArguments);
+                                                ApiResult uploadResult = new APIClient(SettingsProvider.GetInstance().GetSetting(StringTable.Get(unchecked(-1167042535 - -617329126) ^ -549713705))).Call(apiArguments);
 
-                                                if (!apiResultX.Success)
+                                                if (!uploadResult.Success)
                                                 {
                                                     AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(unchecked(-619211659 + 719156425) ^ 99962024), false);
-                                                    AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(605549859 ^ 605532405) + (apiResultX.Result ?? apiResultX.Raw), false);
+                                                    AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(605549859 ^ 605532405) + (uploadResult.Result ?? uploadResult.Raw), false);
                                                 }
                                                 else
                                                 {
                                                     AVLog.Log(LogSource.SecuritySoftware, StringTable.Get(unchecked(-2089323747 + -1333917595) ^ 871710322) + key + StringTable.Get(197649806 ^ 197652912), false);
                                                 }
 
-                                                apiResultX = null;
+                                                uploadResult = null;
                                                 apiArguments = null;
                                             }
                                             else
@@ -324,7 +324,7 @@ namespace SelbeRia.Collections
                 }
 
                 apiResult = null;
-                argument1 = null;
+                request = null;
             }
             catch (Exception e)
             {
