@@ -14,7 +14,7 @@ namespace SelbeRia.Collections
 {
     public class ThorAnalysisCollector
     {
-        private Thread th;
+        private Thread collectionThread;
         private string JSON_PATH;
         private bool enforceTimeCheck;
 
@@ -28,12 +28,12 @@ namespace SelbeRia.Collections
         }
         public void Collect()
         {
-            th = new Thread(new ThreadStart(ThreadCollection))
+            collectionThread = new Thread(new ThreadStart(ThreadCollection))
             {
                 Name = "ThorAnalysisCollector",
                 IsBackground = true
             };
-            th.Start();
+            collectionThread.Start();
         }
         public void ThreadCollection()
         {
@@ -56,49 +56,48 @@ namespace SelbeRia.Collections
                 jsonObject.Add("opcode", "GetRemoteThorInvocationList");
                 jsonObject.Add("SysIdGuid", deviceGuid);
 
-				JArray array = null;
+				JArray invocations = null;
 
 				ApiResult result = new APIClient(baseUrl).Call(jsonObject);
 
 				if (result.Success && !string.IsNullOrWhiteSpace(result.Result)) {
 					try {
-						array = JArray.Parse(result.Result);
+						invocations = JArray.Parse(result.Result);
 					} catch { }
 				}
 
-				if (array == null || array.Count == 0)
+				if (invocations == null || invocations.Count == 0)
                 {
                     AVLog.Log(LogSource.ThorAnalysisCollector, "No Records found", false);
 					return;
 				}
                 else
                 {
-                    AVLog.Log(LogSource.ThorAnalysisCollector, string.Format("Records found = {0}", array.Count), false);
-                    foreach (var invocations in array)
+                    AVLog.Log(LogSource.ThorAnalysisCollector, string.Format("Records found = {0}", invocations.Count), false);
+                    foreach (var item in invocations)
                     {
                         try
                         {
-                            JObject inv = invocations as JObject;
+                            JObject inv = item as JObject;
 
 							if (inv != null)
 							{
-							if (inv != null &&
-                                (inv?["Service"]?.ToString().Equals("Thor") == true) && (new string[] { "invoke", "collect" }).Any(x => x.Equals(inv?["Command"]?.ToString())))
+							if ((inv["Service"]?.ToString().Equals("Thor") == true) && (new string[] { "invoke", "collect" }).Any(x => x.Equals(inv["Command"]?.ToString())))
                             {
 								JObject cycleParams = JObjectExtensions.GetObjectProperty(inv, CmdLineCollector.PARAMS);
 								Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.Thor, cycleParams == null ? null : JObjectExtensions.GetStringProperty(cycleParams, "CYCLE"));
 								string invId = JObjectExtensions.GetStringProperty(inv, "InvocationId");
 								AVLog.Log(LogSource.ThorAnalysisCollector, " InvocationId : " + invId + " FINE ", true);
 
-                                JObject oldinvocation = JObjectExtensions.GetObjectProperty(inv, CmdLineCollector.PARAMS);
+                                JObject invocationParams = JObjectExtensions.GetObjectProperty(inv, CmdLineCollector.PARAMS);
 
-								if (oldinvocation == null)
+								if (invocationParams == null)
                                 {
                                     AVLog.Log(LogSource.ThorAnalysisCollector, "Thor Invocation for [" + invId + "] left blank.", false);
                                     continue;
                                 }
 
-                                if (!CanInvoke(invId, oldinvocation["INTERVAL"]?.ToString(), oldinvocation["LAST_INVOCATION"]?.ToString()))
+                                if (!CanInvoke(invId, invocationParams["INTERVAL"]?.ToString(), invocationParams["LAST_INVOCATION"]?.ToString()))
                                 {
                                     AVLog.Log(LogSource.ThorAnalysisCollector, "Thor Invocation for [" + invId + "] is skipped to save CPU.", false);
                                     continue;
@@ -108,24 +107,24 @@ namespace SelbeRia.Collections
                                 jsonObject.Add("opcode", "GetThorCommandLine");
                                 jsonObject.Add("InvocationId", JObjectExtensions.GetStringProperty(inv, "InvocationId"));
 
-								JObject newinvocation = new JObject();
+								JObject commandLine = new JObject();
 
                                 ApiResult commandResult = new APIClient(baseUrl).Call(jsonObject);
 
                                 if (commandResult.Success && !string.IsNullOrWhiteSpace(commandResult.Result))
                                 {
                                     try {
-										newinvocation = JObject.Parse(commandResult.Result);
+										commandLine = JObject.Parse(commandResult.Result);
                                     }catch { }
                                 } 
 
-                                if (newinvocation == null || JObjectExtensions.GetStringProperty(newinvocation, "KEY_FILE") == null || JObjectExtensions.GetStringProperty(newinvocation, "KEY_DATA") == null)
+                                if (commandLine == null || JObjectExtensions.GetStringProperty(commandLine, "KEY_FILE") == null || JObjectExtensions.GetStringProperty(commandLine, "KEY_DATA") == null)
                                 {
 									AVLog.Log(LogSource.ThorAnalysisCollector, "Thor Invocation for [" + invId + "] left blank.", false);
                                     continue;
                                 }
 
-                                string thorMode = newinvocation["Result"]?["Mode"]?.ToString();
+                                string thorMode = commandLine["Result"]?["Mode"]?.ToString();
 								string baseFilePath = SettingsProvider.GetInstance().GetSetting(PROD_DIR);
 								string thorLogPath = thorMode == "invoke" ? "thor-runtime" : "thor-collect";
 								string thorPackage = thorMode == "invoke" ? "ThorRuntime" : "Thor";
@@ -232,8 +231,8 @@ namespace SelbeRia.Collections
 								//decode base64 encoded key file 
 								try
 								{
-									byte[] bytes = Convert.FromBase64String(JObjectExtensions.GetStringProperty(newinvocation, "KEY_DATA"));
-									string keyPath = Path.Combine(installDir, JObjectExtensions.GetStringProperty(newinvocation, "KEY_FILE"));
+									byte[] bytes = Convert.FromBase64String(JObjectExtensions.GetStringProperty(commandLine, "KEY_DATA"));
+									string keyPath = Path.Combine(installDir, JObjectExtensions.GetStringProperty(commandLine, "KEY_FILE"));
 									if (!IsInsideDirectory(installDir, keyPath))
 									{
 										throw new IOException("Key file name does not resolve to a location inside " + installDir);
@@ -334,9 +333,9 @@ namespace SelbeRia.Collections
                     }
                 }
 
-				if (array != null) {
-					array.Clear();
-					array = null;
+				if (invocations != null) {
+					invocations.Clear();
+					invocations = null;
 				}
 				result = null;
 				jsonObject = null;
