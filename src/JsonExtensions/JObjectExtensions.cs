@@ -19,18 +19,18 @@ namespace JsonExtensions
             try
             {
                 // A null jObject throws here, and the empty catch turns that into a null result.
-                var temp = GetValueRecursion(jObject, name);
+                var token = GetValueRecursion(jObject, name);
 
-                string valuestring = null;
-                if ((temp != null) && (temp.Type == JTokenType.String))
+                string value = null;
+                if ((token != null) && (token.Type == JTokenType.String))
                 {
-                    valuestring = temp.ToString();
+                    value = token.ToString();
                 }
 
 
-                if (!TextHelper.IsBlank(valuestring))
+                if (!TextHelper.IsBlank(value))
                 {
-                    result = valuestring;
+                    result = value;
                 }
 
             }
@@ -57,9 +57,7 @@ namespace JsonExtensions
         /// </summary>
         private static JToken GetValueRecursion(JObject jObject, string name)
         {
-            JToken result = null;
-
-            result = jObject.Properties().FirstOrDefault(x => x.Name == name)?.Value;
+            JToken result = jObject.Properties().FirstOrDefault(x => x.Name == name)?.Value;
 
             if (result == null)
             {
@@ -87,8 +85,7 @@ namespace JsonExtensions
         /// </summary>
         private static JObject GetObjectRecursion(JObject jObject, string name)
         {
-            JToken jToken = null;
-            jToken = jObject.Properties().FirstOrDefault(x => x.Name == name)?.Value;
+            JToken jToken = jObject.Properties().FirstOrDefault(x => x.Name == name)?.Value;
 
             if (jToken != null && jToken.Type == JTokenType.Object)
             {
