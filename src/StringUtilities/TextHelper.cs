@@ -56,13 +56,10 @@ namespace StringUtilities
             string tgtStr = inStr.ToLower();
 
 
-            // Both splits use the same separator set, so the two lists hold the same segments.
-            List<string> ls = outStr.Split(@"/\".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-            List<string> ls2 = outStr.Split(@"\/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> segments = outStr.Split(@"/\".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
 
 
             Dictionary<string, string> variables = new Dictionary<string, string>();
-            List<string> lssystemvariable = new List<string>();
 
             try
             {
@@ -80,7 +77,6 @@ namespace StringUtilities
                         // Windows variable names are case-insensitive, so Add cannot see duplicate
                         // keys here.
                         variables.Add((string)v.Key, (string)v.Value);
-                        lssystemvariable.Add(v.Key.ToString().ToLower());
                     }
                 }
 
@@ -91,7 +87,7 @@ namespace StringUtilities
                     if (tgtStr.ToLower().Contains(_v.Value.ToLower()))
                     {
                         // A value equal to a whole path segment is replaced everywhere it occurs.
-                        if (ls.FirstOrDefault(x => x == _v.Value.ToLower()) != null || ls2.FirstOrDefault(x => x == _v.Value.ToLower()) != null)
+                        if (segments.FirstOrDefault(x => x == _v.Value.ToLower()) != null)
                         {
                             tgtStr = tgtStr.Replace(_v.Value.ToLower(), "%" + _v.Key + "%");
                             tgtStr = tgtStr.ToLower();
