@@ -22,35 +22,35 @@ namespace SelbeRia
             if (!string.IsNullOrEmpty(setting))
             {
               ErrorLogger.Log("All Servers: " + setting, true);
-              DataCollectionServers.AvailableServers.Clear();
+              AvailableServers.Clear();
               // The primary server goes at index 0, so wrapping around always lands on it first.
-              DataCollectionServers.AvailableServers.Add(SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer"));
-              DataCollectionServers.AvailableServers.AddRange(setting.Split(',').ToList<string>());
+              AvailableServers.Add(SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer"));
+              AvailableServers.AddRange(setting.Split(',').ToList());
               // An empty current server is treated as the primary, so the first call moves past
               // it.
-              DataCollectionServers.CurrentServer = string.IsNullOrEmpty(DataCollectionServers.CurrentServer) ? SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer") : DataCollectionServers.CurrentServer;
-              ErrorLogger.Log("Current Servers List: " + string.Join(",", DataCollectionServers.AvailableServers) + " are available serversList", false);
+              CurrentServer = string.IsNullOrEmpty(CurrentServer) ? SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.PrimaryServer") : CurrentServer;
+              ErrorLogger.Log("Current Servers List: " + string.Join(",", AvailableServers) + " are available serversList", false);
               // The current server is held decoded, so each entry is compared decoded.
-              int index = DataCollectionServers.AvailableServers.FindIndex(server => DataCollectionServers.DecodeRawServerInfo(server) == DataCollectionServers.CurrentServer);
+              int index = AvailableServers.FindIndex(server => DecodeRawServerInfo(server) == CurrentServer);
               // An index of -1 (current not in the list) or the last index both restart the scan
               // at 0. With [P, A, B], current A gives B, and current B wraps to P.
-              if (index == -1 || index == DataCollectionServers.AvailableServers.Count - 1)
+              if (index == -1 || index == AvailableServers.Count - 1)
                 index = 0;
-              ErrorLogger.Log("Selecting the server at index:" + DataCollectionServers.AvailableServers.ElementAt<string>(index) + " from serversList", false);
-              for (int i = index; i < DataCollectionServers.AvailableServers.Count; ++i)
+              ErrorLogger.Log("Selecting the server at index:" + AvailableServers.ElementAt(index) + " from serversList", false);
+              for (int i = index; i < AvailableServers.Count; ++i)
               {
                 // The scan passes over the current entry and any empty entries from doubled or
                 // trailing commas. If no other entry qualifies, the current server and its
                 // timestamp stay as they were.
-                if (!DataCollectionServers.CurrentServer.Equals(DataCollectionServers.DecodeRawServerInfo(DataCollectionServers.AvailableServers[i])) && !string.IsNullOrEmpty(DataCollectionServers.AvailableServers[i]))
+                if (!CurrentServer.Equals(DecodeRawServerInfo(AvailableServers[i])) && !string.IsNullOrEmpty(AvailableServers[i]))
                 {
-                  DataCollectionServers.CurrentServer = DataCollectionServers.AvailableServers[i];
-                  DataCollectionServers.CurrentServer = DataCollectionServers.DecodeRawServerInfo(DataCollectionServers.CurrentServer);
-                  DataCollectionServers.LastServerChangedTime = new DateTime?(DateTime.Now);
+                  CurrentServer = AvailableServers[i];
+                  CurrentServer = DecodeRawServerInfo(CurrentServer);
+                  LastServerChangedTime = DateTime.Now;
                   break;
                 }
               }
-              ErrorLogger.Log("Current Server: " + DataCollectionServers.CurrentServer, false);
+              ErrorLogger.Log("Current Server: " + CurrentServer, false);
             }
             else
               ErrorLogger.Log("No server found in config to change servers.", false);
@@ -73,12 +73,12 @@ namespace SelbeRia
           {
             // Only pieces 0, 3 and 4 of the AllServers setting split on '/' are used. If the
             // setting has too few pieces, the catch below returns the primary server.
-            string[] strArray = SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.AllServers").Split('/');
+            string[] settingPieces = SettingsProvider.GetInstance().GetSetting("DataCollection.Servers.AllServers").Split('/');
             if (!server.StartsWith("http"))
-              server = strArray[0] + "//" + server;
+              server = settingPieces[0] + "//" + server;
             // Any colon in the entry counts as already having port details.
             if (!rawServer.Contains(":"))
-              server = server + ":" + strArray[3] + ":" + strArray[4];
+              server = server + ":" + settingPieces[3] + ":" + settingPieces[4];
           }
           catch (Exception ex)
           {
