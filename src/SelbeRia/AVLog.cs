@@ -18,24 +18,24 @@ namespace SelbeRia
         static AVLog()
         {
             mSourceNames = new Dictionary<LogSource, string>();
-            mSourceNames.Add(global::SelbeRia.LogSource.SettingsProvider, "SettingsProvider");
-            mSourceNames.Add(global::SelbeRia.LogSource.AutorunsCollector, "AutorunsCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.EventLogCollector, "EventLogCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.SysmonLogCollector, "SysmonLogCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.InventoryCollector, "InventoryCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.CleanupJobs, "CleanupJobs");
-            mSourceNames.Add(global::SelbeRia.LogSource.InDepthAnalysis, "InDepthAnalysis");
-            mSourceNames.Add(global::SelbeRia.LogSource.SecuritySoftware, "SecuritySoftware");
-            mSourceNames.Add(global::SelbeRia.LogSource.SigCheck, "SigCheck");
-            mSourceNames.Add(global::SelbeRia.LogSource.UninstallJobs, "UninstallJobs");
-            mSourceNames.Add(global::SelbeRia.LogSource.MacroInfoCollector, "MacroInfoCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.ThorAnalysisCollector, "ThorAnalysisCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.FileAnalysisCollector, "FileAnalysisCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.NetworkAdapterTrackingCollector, "NetworkAdapterTrackingCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.SecurityControlCollector, "SecurityControlCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.RemediationJobs, "RemediationJobs");
-            mSourceNames.Add(global::SelbeRia.LogSource.GenericArtifactsCollector, "GenericArtifactsCollector");
-            mSourceNames.Add(global::SelbeRia.LogSource.DeviceInfoCollector, "DeviceInfoCollector");
+            mSourceNames.Add(LogSource.SettingsProvider, "SettingsProvider");
+            mSourceNames.Add(LogSource.AutorunsCollector, "AutorunsCollector");
+            mSourceNames.Add(LogSource.EventLogCollector, "EventLogCollector");
+            mSourceNames.Add(LogSource.SysmonLogCollector, "SysmonLogCollector");
+            mSourceNames.Add(LogSource.InventoryCollector, "InventoryCollector");
+            mSourceNames.Add(LogSource.CleanupJobs, "CleanupJobs");
+            mSourceNames.Add(LogSource.InDepthAnalysis, "InDepthAnalysis");
+            mSourceNames.Add(LogSource.SecuritySoftware, "SecuritySoftware");
+            mSourceNames.Add(LogSource.SigCheck, "SigCheck");
+            mSourceNames.Add(LogSource.UninstallJobs, "UninstallJobs");
+            mSourceNames.Add(LogSource.MacroInfoCollector, "MacroInfoCollector");
+            mSourceNames.Add(LogSource.ThorAnalysisCollector, "ThorAnalysisCollector");
+            mSourceNames.Add(LogSource.FileAnalysisCollector, "FileAnalysisCollector");
+            mSourceNames.Add(LogSource.NetworkAdapterTrackingCollector, "NetworkAdapterTrackingCollector");
+            mSourceNames.Add(LogSource.SecurityControlCollector, "SecurityControlCollector");
+            mSourceNames.Add(LogSource.RemediationJobs, "RemediationJobs");
+            mSourceNames.Add(LogSource.GenericArtifactsCollector, "GenericArtifactsCollector");
+            mSourceNames.Add(LogSource.DeviceInfoCollector, "DeviceInfoCollector");
 
 
             // A LogSource added to the enum also needs an entry here and in mSourceNames;
@@ -45,41 +45,41 @@ namespace SelbeRia
             // Each writer starts its own thread, and the 50 ms pauses stagger those starts; with
             // 18 writers the static constructor takes about 0.9 s.
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.SettingsProvider, new LogWriter(mSourceNames[global::SelbeRia.LogSource.SettingsProvider]));
+            mWriters.Add(LogSource.SettingsProvider, new LogWriter(mSourceNames[LogSource.SettingsProvider]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.AutorunsCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.AutorunsCollector]));
+            mWriters.Add(LogSource.AutorunsCollector, new LogWriter(mSourceNames[LogSource.AutorunsCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.EventLogCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.EventLogCollector]));
+            mWriters.Add(LogSource.EventLogCollector, new LogWriter(mSourceNames[LogSource.EventLogCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.SysmonLogCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.SysmonLogCollector]));
+            mWriters.Add(LogSource.SysmonLogCollector, new LogWriter(mSourceNames[LogSource.SysmonLogCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.InventoryCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.InventoryCollector]));
+            mWriters.Add(LogSource.InventoryCollector, new LogWriter(mSourceNames[LogSource.InventoryCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.CleanupJobs, new LogWriter(mSourceNames[global::SelbeRia.LogSource.CleanupJobs]));
+            mWriters.Add(LogSource.CleanupJobs, new LogWriter(mSourceNames[LogSource.CleanupJobs]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.InDepthAnalysis, new LogWriter(mSourceNames[global::SelbeRia.LogSource.InDepthAnalysis]));
+            mWriters.Add(LogSource.InDepthAnalysis, new LogWriter(mSourceNames[LogSource.InDepthAnalysis]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.SecuritySoftware, new LogWriter(mSourceNames[global::SelbeRia.LogSource.SecuritySoftware]));
+            mWriters.Add(LogSource.SecuritySoftware, new LogWriter(mSourceNames[LogSource.SecuritySoftware]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.SigCheck, new LogWriter(mSourceNames[global::SelbeRia.LogSource.SigCheck]));
+            mWriters.Add(LogSource.SigCheck, new LogWriter(mSourceNames[LogSource.SigCheck]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.UninstallJobs, new LogWriter(mSourceNames[global::SelbeRia.LogSource.UninstallJobs]));
+            mWriters.Add(LogSource.UninstallJobs, new LogWriter(mSourceNames[LogSource.UninstallJobs]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.MacroInfoCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.MacroInfoCollector]));
+            mWriters.Add(LogSource.MacroInfoCollector, new LogWriter(mSourceNames[LogSource.MacroInfoCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.ThorAnalysisCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.ThorAnalysisCollector]));
+            mWriters.Add(LogSource.ThorAnalysisCollector, new LogWriter(mSourceNames[LogSource.ThorAnalysisCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.FileAnalysisCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.FileAnalysisCollector]));
+            mWriters.Add(LogSource.FileAnalysisCollector, new LogWriter(mSourceNames[LogSource.FileAnalysisCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.NetworkAdapterTrackingCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.NetworkAdapterTrackingCollector]));
+            mWriters.Add(LogSource.NetworkAdapterTrackingCollector, new LogWriter(mSourceNames[LogSource.NetworkAdapterTrackingCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.SecurityControlCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.SecurityControlCollector]));
+            mWriters.Add(LogSource.SecurityControlCollector, new LogWriter(mSourceNames[LogSource.SecurityControlCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.RemediationJobs, new LogWriter(mSourceNames[global::SelbeRia.LogSource.RemediationJobs]));
+            mWriters.Add(LogSource.RemediationJobs, new LogWriter(mSourceNames[LogSource.RemediationJobs]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.GenericArtifactsCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.GenericArtifactsCollector]));
+            mWriters.Add(LogSource.GenericArtifactsCollector, new LogWriter(mSourceNames[LogSource.GenericArtifactsCollector]));
             System.Threading.Thread.Sleep(50);
-            mWriters.Add(global::SelbeRia.LogSource.DeviceInfoCollector, new LogWriter(mSourceNames[global::SelbeRia.LogSource.DeviceInfoCollector]));
+            mWriters.Add(LogSource.DeviceInfoCollector, new LogWriter(mSourceNames[LogSource.DeviceInfoCollector]));
         }
 
         public static void Log(LogSource source, string message, bool onlyIfDebug)

@@ -27,7 +27,7 @@ namespace SelbeRia
             lockObj = new object();
             mSourceName = sourceName;
             mSB = new StringBuilder();
-            string sDir = System.IO.Path.Combine(global::PathProvider.AppPaths.GetLogDirectory(), mSourceName);
+            string sDir = System.IO.Path.Combine(PathProvider.AppPaths.GetLogDirectory(), mSourceName);
             if (!System.IO.Directory.Exists(sDir))
             {
                 try
@@ -102,7 +102,7 @@ namespace SelbeRia
             // first write after startup never prunes.
             if (!string.IsNullOrEmpty(mLastWriteLogName) && mLastWriteLogName != sCurrentLogName)
             {
-                System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(System.IO.Path.Combine(global::PathProvider.AppPaths.GetLogDirectory(), mSourceName));
+                System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(System.IO.Path.Combine(PathProvider.AppPaths.GetLogDirectory(), mSourceName));
                 foreach (System.IO.FileInfo file in di.GetFiles())
                 {
                     if (validLogs.Contains(file.Name) == false)
@@ -118,7 +118,7 @@ namespace SelbeRia
             {
                 mLastWriteLogName = sCurrentLogName;
             }
-            string fileTW = System.IO.Path.Combine(System.IO.Path.Combine(global::PathProvider.AppPaths.GetLogDirectory(), mSourceName), mLastWriteLogName);
+            string fileTW = System.IO.Path.Combine(System.IO.Path.Combine(PathProvider.AppPaths.GetLogDirectory(), mSourceName), mLastWriteLogName);
             try
             {
                 // On a failed write the buffered text has already been cleared, so those entries
