@@ -424,7 +424,7 @@ namespace SelbeRia.Collections
         /// </summary>
         private string GetSettings(string key)
         {
-            string api = null;
+            string lastUpdatedTime = null;
 
             try
             {
@@ -436,8 +436,8 @@ namespace SelbeRia.Collections
                     JToken jToken = jObject[key];
                     if (jToken != null)
                     {
-                        var lastupdated = jToken["last_updated"];
-                        api = lastupdated != null ? DateTimeExt.ToJSONTime(((DateTime)lastupdated).ToUniversalTime()) : api;
+                        var lastUpdated = jToken["last_updated"];
+                        lastUpdatedTime = lastUpdated != null ? DateTimeExt.ToJSONTime(((DateTime)lastUpdated).ToUniversalTime()) : lastUpdatedTime;
                     }
                 }
             }
@@ -447,7 +447,7 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.FileAnalysisCollector, ex.Message ?? "", false);
                 AVLog.Log(LogSource.FileAnalysisCollector, ex.StackTrace ?? "", false);
             }
-            return api;
+            return lastUpdatedTime;
         }
 
         /// <summary>
@@ -464,40 +464,40 @@ namespace SelbeRia.Collections
                     // The data folder may not exist yet on the first run.
                     Directory.CreateDirectory(PathProvider.AppPaths.DataPath());
 
-                    JObject jGroups = new JObject
+                    JObject entry = new JObject
                     {
                            { "last_updated", currentTime }
                     };
 
-                    JObject jSigTypes = new JObject
+                    JObject jobs = new JObject
                     {
-                           { key, jGroups }
+                           { key, entry }
                     };
 
-                    File.WriteAllText(detectionFile, jSigTypes.ToString());
+                    File.WriteAllText(detectionFile, jobs.ToString());
                 }
                 else
                 {
                     JObject jObject = JsonConvert.DeserializeObject(File.ReadAllText(detectionFile)) as JObject;
-                    JToken jTokenGroup = jObject[key];
+                    JToken jTokenJob = jObject[key];
                     // A key that exists but has no "last_updated" is left unchanged, so that job
                     // stays due on every pass.
-                    if (jTokenGroup != null)
+                    if (jTokenJob != null)
                     {
-                        JToken jTokenLastApi = jTokenGroup["last_updated"];
-                        if (jTokenLastApi != null)
+                        JToken jTokenLastUpdated = jTokenJob["last_updated"];
+                        if (jTokenLastUpdated != null)
                         {
-                            jTokenLastApi.Replace(currentTime);
+                            jTokenLastUpdated.Replace(currentTime);
                         }
                     }
                     else
                     {
-                        JObject jsonGroups = new JObject
+                        JObject entry = new JObject
                         {
                            { "last_updated", currentTime }
                         };
 
-                        jObject.Add(key, jsonGroups);
+                        jObject.Add(key, entry);
                     }
 
                     File.WriteAllText(detectionFile, jObject.ToString());
