@@ -6,7 +6,7 @@ using ResourceStrings;
 
 static class ServiceBootstrap
 {
-    public static string AgentServiceName = StringTable.LcuFS0NNG4(-1766588093 ^ -1766580689);
+    public static string AgentServiceName = StringTable.GetString(-1766588093 ^ -1766580689);
 
     /// <summary>
     /// Blocks the calling thread inside ServiceBase.Run until the service stops. The event is

@@ -17,10 +17,5 @@ namespace ResourceStrings
         {
             return Get(key);
         }
-
-        public static string LcuFS0NNG4(int key)
-        {
-            return Get(key);
-        }
     }
 }

@@ -14,7 +14,7 @@ namespace TextExtensions
         {
             // The pattern is passed through Regex.Escape before the two replacements, so any other
             // regex metacharacters in it match literally.
-            string regexPattern = StringTable.LcuFS0NNG4(~122609799 ^ -122606054) + Regex.Escape(pattern).Replace(StringTable.LcuFS0NNG4(375831191 - -1332965345 ^ 1708792592), StringTable.LcuFS0NNG4(unchecked(-980877144 + -1572840893) ^ 1741253531)).Replace(StringTable.LcuFS0NNG4(267439997 - 944147355 ^ -676695404), StringTable.LcuFS0NNG4(-127285118 ^ -127272452)) + StringTable.LcuFS0NNG4(~122609799 ^ -122605826);
+            string regexPattern = StringTable.GetString(~122609799 ^ -122606054) + Regex.Escape(pattern).Replace(StringTable.GetString(375831191 - -1332965345 ^ 1708792592), StringTable.GetString(unchecked(-980877144 + -1572840893) ^ 1741253531)).Replace(StringTable.GetString(267439997 - 944147355 ^ -676695404), StringTable.GetString(-127285118 ^ -127272452)) + StringTable.GetString(~122609799 ^ -122605826);
 
             return Regex.IsMatch(value, regexPattern, RegexOptions.IgnoreCase);
         }
